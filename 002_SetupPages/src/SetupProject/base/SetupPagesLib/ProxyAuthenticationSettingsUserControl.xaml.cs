@@ -1,0 +1,45 @@
+namespace SetupPagesLib
+{
+    using System.Threading;
+    using System.Windows;
+    using System.Windows.Controls;
+    using WixInstallBA;
+    using WixInstallBAControls;
+
+    public class ProxyAuthenticationViewModel : SetupNotifyPropertyChanged
+    {
+        private bool _isProxyAuthenticationNeeded;
+
+        public bool IsProxyAuthenticationNeeded
+        {
+            get
+            {
+                return _isProxyAuthenticationNeeded;
+            }
+
+            set
+            {
+                _isProxyAuthenticationNeeded = value;
+            }
+        }
+
+        public ProxyAuthenticationViewModel()
+        {
+            WixInstallBA.SetupModel.Engine.Log(WixToolset.BootstrapperApplicationApi.LogLevel.Standard, "Register callback=ProxyPage");
+            ResolveExternalPayload.Instance.ProxyAuthenticationNeeded += ProxyAuthenticationNeededCallBack;
+        }
+
+        private void ProxyAuthenticationNeededCallBack(object sender, System.EventArgs e)
+        {
+            if (IsProxyAuthenticationNeeded)
+            {
+                return;
+            }
+
+            _isProxyAuthenticationNeeded = true;
+            OnPropertyChanged(nameof(IsProxyAuthenticationNeeded));
+        }
+
+        public static AutoResetEvent Are = new AutoResetEvent(false);
+    }
+}
