@@ -1,0 +1,54 @@
+using System.IO;
+using Xunit;
+
+namespace WixInstallBA.Tests
+{
+    public class WixInstallBATests
+    {
+        [Fact]
+        public void QuietInstallThenUninstallRecordsTheBundleAndItsPackage()
+        {
+            using (var bundle = new TestBundle())
+            {
+                Assert.Equal(0, bundle.Run("-quiet", "-install"));
+                Assert.Equal("yes", (string)bundle.Registration.Attribute("Installed"));
+                Assert.Equal("Present", bundle.State("Package", "Main"));
+                Assert.True(File.Exists(Path.ChangeExtension(bundle.LogFile, ".zip")));
+
+                Assert.Equal(0, bundle.Run("-quiet", "-uninstall"));
+                Assert.Equal("no", (string)bundle.Registration.Attribute("Installed"));
+                Assert.Equal("Absent", bundle.State("Package", "Main"));
+            }
+        }
+
+        [Fact]
+        public void FailingPackageEndsTheRunWithItsCodeAndRecordsNothing()
+        {
+            using (var bundle = new TestBundle())
+            {
+                bundle.Register("Package", "Main", ("Fail", "1638"));
+                Assert.Equal(1638, bundle.Run("-quiet", "-install"));
+                Assert.Null((string)bundle.Registration.Attribute("Installed"));
+                Assert.Null(bundle.State("Package", "Main"));
+            }
+        }
+
+        [Fact]
+        public void ExportedSelectionsImportedByTheCommandLineReachThePlan()
+        {
+            using (var bundle = new TestBundle())
+            {
+                // a layout run installs nothing; its view model holds the selections to export
+                Assert.Equal(0, bundle.Run("-quiet", "-layout", Path.Combine(bundle.Root, "layout")));
+                WixInstallBA.SetupViewModel.FeatureIdToFeatureViewModelMap["B"].IsChecked = false;
+                CLI.CliConfigFile.ExportFileDirectory = Path.Combine(bundle.Root, "export");
+                CLI.CliConfigFile.PopulateExportDictionary(WixInstallBA.SetupViewModel);
+                CLI.CliConfigFile.ExportFeaturesProperties();
+
+                Assert.Equal(0, bundle.Run("-quiet", "-install", "BeConfigFile=" + Path.Combine(bundle.Root, "export", "Test Bundle.cfg")));
+                Assert.Equal("Local", bundle.State("Feature", "A"));
+                Assert.Equal("Absent", bundle.State("Feature", "B"));
+            }
+        }
+    }
+}
