@@ -16,6 +16,7 @@ namespace SetupPagesLib
 		private static readonly LaunchAction[] s_maintenanceActions =
 		{
 			LaunchAction.Repair,
+			LaunchAction.Modify,
 			LaunchAction.Uninstall,
 			LaunchAction.UpdateReplace
 		};

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Windows;
 using WixInstallBAControls;
+using WixToolset.BootstrapperApplicationApi;
 
 namespace SetupPagesLib
 {
@@ -12,7 +17,53 @@ namespace SetupPagesLib
         public RunningProcessesUserControl()
         {
             InitializeComponent();
+            WixInstallBA.WixInstallBA.SetupModel.BootstrapperApplication.ExecuteFilesInUse += BootstrapperApplication_ExecuteFilesInUse;
         }
+
+        #region Engine Events
+
+        /// <summary>
+        /// The engine reports files in use: the applications holding them are shown and the
+        /// engine waits until they are closed (Retry) or the user cancels.
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        void BootstrapperApplication_ExecuteFilesInUse(object sender, ExecuteFilesInUseEventArgs e)
+        {
+            RunningAppsViewModel runningApps = null;
+            runningApps = new RunningAppsViewModel(() => AddRunningApps(runningApps, e.Files ?? new List<string>()));
+            runningApps.ReScan();
+            if (runningApps.Applications.Count == 0 || WixInstallBA.WixInstallBA.SetupView == null || WixInstallBA.WixInstallBA.WixInstallBADispatcher == null)
+            {
+                return;
+            }
+
+            ShowRunningApps(runningApps);
+            e.Result = runningApps.Wait() == WixInstallBA.RunningAppResult.Cancelled ? Result.Cancel : Result.Retry;
+        }
+
+        /// <summary>
+        /// Adds the running processes that the files-in-use report names: by process id or by
+        /// process (executable) name.
+        /// </summary>
+        /// <param name="runningApps"></param>
+        /// <param name="files"></param>
+        static void AddRunningApps(RunningAppsViewModel runningApps, IList<string> files)
+        {
+            foreach (string file in files.Where(f => !string.IsNullOrWhiteSpace(f)))
+            {
+                int processId;
+                Process[] processes = int.TryParse(file, out processId)
+                    ? Process.GetProcesses().Where(p => p.Id == processId).ToArray()
+                    : Process.GetProcessesByName(Path.GetFileNameWithoutExtension(file));
+                foreach (Process process in processes.Where(p => !runningApps.Applications.Any(a => a.ProcessId == p.Id)))
+                {
+                    runningApps.Applications.Add(new RunningApp { Name = process.ProcessName, ProcessId = process.Id });
+                }
+            }
+        }
+
+        #endregion
 
         #region Properties
 

@@ -141,6 +141,13 @@ namespace SetupPagesLib
                     }
                 }
 
+                // the buttons by outcome: restart now/later when a restart is required, Open with an application to launch
+                FinishUserControlObject.WarningNonVitalFailedlistHeader.Visibility = SetupVM.InstallFailedForAFeature ? Visibility.Visible : Visibility.Collapsed;
+                FinishUserControlObject.FinishRestartNowButton.Visibility = SetupVM.RestartRequired ? Visibility.Visible : Visibility.Collapsed;
+                FinishUserControlObject.FinishRestartLaterButton.Visibility = FinishUserControlObject.FinishRestartNowButton.Visibility;
+                FinishUserControlObject.FinishButton.Visibility = SetupVM.RestartRequired ? Visibility.Collapsed : Visibility.Visible;
+                FinishUserControlObject.FinishButtonApplicationOpen.Visibility = !SetupVM.RestartRequired && File.Exists(SetupVM.ApplicationToLaunchAfterInstallation) ? Visibility.Visible : Visibility.Collapsed;
+
                 WixInstallBA.SetupView.ButtonClick_PageChange_Modal(sender: null, e: null, m_UserControlElement: FinishUserControlObject.FinishPage, setDefaults: true);
                 SetupVM.IsCloseButtonEnabled = true;
             }

@@ -68,6 +68,12 @@ namespace SetupPagesLib
         /// <param name="e"></param>
         private static void IsProxyAuthenticationViewModelChangedCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
+            // only a proxy that needs credentials shows the page (not the first binding's false)
+            if (!(e.NewValue is bool isProxyAuthenticationNeeded) || !isProxyAuthenticationNeeded)
+            {
+                return;
+            }
+
             WixInstallBA.WixInstallBA.SetupModel.Engine.Log(LogLevel.Standard, "Display Page=ProxyPage");
             if (WixInstallBA.WixInstallBA.SetupView != null && d is ProxyUserControl proxySettingsPage)
             {

@@ -73,6 +73,9 @@ namespace SetupPagesLib
                 PackageCacheSettingsViewModel.PackageCacheLocationAlreadyDefined = true;
                 PackageCacheSettingsViewModel.Error = string.Empty;
                 PackageCacheDirectoryPathSelection.Text = string.Empty;
+
+                // nothing defined: the next path typed is checked, not replaced
+                PackageCacheSettingsViewModel.PackageCacheLocationAlreadyDefined = false;
             }
         }
 

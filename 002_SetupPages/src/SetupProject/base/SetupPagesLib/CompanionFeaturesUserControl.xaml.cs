@@ -12,6 +12,7 @@ namespace SetupPagesLib
         public CompanionFeaturesUserControl()
         {
             InitializeComponent();
+            this.InstallDirectoryPathSelection.DataContext = new InstallDirectoryViewModel();
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ namespace SetupPagesLib
         public ConfigurationOptionsUserControl()
         {
             InitializeComponent();
+            this.ConfigurationStackPanel.DataContext = new InstallDirectoryViewModel();
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 namespace SetupPagesLib
 {
     using System;
+    using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Data;
@@ -54,6 +55,14 @@ namespace SetupPagesLib
             };
 
             this.SetBinding(FeatureUserControlProperty, b1);
+
+            // the datasets: the children of the feature the bundle variable BeDatasetsFeature names
+            SetupViewModel setupViewModel = this.DataContext as SetupViewModel;
+            FeatureViewModel datasetsFeature;
+            if (setupViewModel != null && setupViewModel.FeatureIdToFeatureViewModelMap.TryGetValue(WixInstallBA.SetupModel.SafeStringVariable("BeDatasetsFeature"), out datasetsFeature))
+            {
+                this.DatasetTreeView.ItemsSource = datasetsFeature.Children.Select(feature => new DatasetViewModel(feature)).ToList();
+            }
         }
 
         private static void IsLaunchActionChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

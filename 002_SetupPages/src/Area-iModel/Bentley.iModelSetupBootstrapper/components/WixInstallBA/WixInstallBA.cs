@@ -150,6 +150,16 @@ namespace WixInstallBA
             }
         }
 
+        protected override void OnApplyBegin(ApplyBeginEventArgs e)
+        {
+            // the proxy page shows over the progress page when the service needs proxy credentials
+            if (this.HasDisplay)
+            {
+                ResolveExternalPayload.Instance.CheckConnection();
+            }
+            base.OnApplyBegin(e);
+        }
+
         protected override void OnPlanMsiFeature(PlanMsiFeatureEventArgs e)
         {
             // the feature selections reach the plan: an unchecked feature is not installed
@@ -299,7 +309,6 @@ namespace WixInstallBA
             SetupView = new SetupView(SetupViewModel, configuration);
             string sequence = SetupModel.SafeStringVariable("BeUISequence");
             SetupView.Show(sequence.Length > 0 ? sequence : SequenceName(this.Command.Action));
-            System.Threading.Tasks.Task.Run(() => ResolveExternalPayload.Instance.CheckConnection());
             this.Engine.Detect();
             Dispatcher.Run();
             this.Engine.Quit(SetupModel.Result);

@@ -91,6 +91,7 @@ namespace WixInstallBAControls
             if (WixInstallBA.SetupModel != null)
             {
                 WixInstallBA.SetupModel.IsInstallationCancelled = true;
+                WixInstallBA.SetupViewModel.WarningViewModel?.SetResult(WixToolset.BootstrapperApplicationApi.Result.Cancel);
             }
             WixInstallBA.SetupView?.Close();
         }
