@@ -24,23 +24,28 @@ namespace WixInstallBA
         //  Method : - TryBuddiConnection(…)
         // ---------------------------------------------------------------
         // Summary :
-        //  connects again through the proxy with the credentials;
-        //  throws when that fails
+        //  connects through the proxy with the credentials (none: the
+        //  default ones); throws when that fails, and raises
+        //  ProxyAuthenticationNeeded when the proxy asks for credentials
         // ---------------------------------------------------------------
         public void TryBuddiConnection(NetworkCredential credential)
         {
-            this.Connect(credential);
+            try
+            {
+                this.Connect(credential);
+            }
+            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
+            {
+                this.ProxyAuthenticationNeeded?.Invoke(this, EventArgs.Empty);
+                throw;
+            }
         }
 
         internal void CheckConnection()
         {
             try
             {
-                this.Connect(null);
-            }
-            catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.ProxyAuthenticationRequired)
-            {
-                this.ProxyAuthenticationNeeded?.Invoke(this, EventArgs.Empty);
+                this.TryBuddiConnection(null);
             }
             catch (Exception ex)
             {
