@@ -61,13 +61,6 @@ namespace StudioBAExtension.calnenix
                 return;
             }
 
-            string root = Path.GetPathRoot(liveDir);
-            if (string.IsNullOrEmpty(root) || string.Equals(StudioInstallPaths.TrimTrailingSeparators(root), liveDir, StringComparison.OrdinalIgnoreCase))
-            {
-                WixBA.SetupModel.Engine.Log(LogLevel.Error, "StudioBAExtension refusing to remove the install directory " + liveDir + ": it is a drive root.");
-                return;
-            }
-
             try
             {
                 StudioUpdateGate.WaitForStudioExit(liveDir);
