@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using Microsoft.Win32;
 using WixBA = WixInstallBA.WixInstallBA;
 using WixToolset.BootstrapperApplicationApi;
 
@@ -19,7 +18,6 @@ namespace StudioBAExtension.calnenix
     internal static class StudioAppOperations
     {
         private const string AppsDirectoryVariable = "StudioAppsDirectory";
-        private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         private const int ErrorCancelled = 1223; // the user declined the UAC prompt
 
         /// <summary>
@@ -106,7 +104,7 @@ namespace StudioBAExtension.calnenix
             string command;
             try
             {
-                command = Environment.OSVersion.Platform == PlatformID.Win32NT ? FindMachineWideUninstallCommand() : null;
+                command = StudioInstallRegistry.FindMachineWideUninstallCommand();
             }
             catch (Exception ex)
             {
@@ -148,43 +146,7 @@ namespace StudioBAExtension.calnenix
             string value = WixBA.SetupModel.SafeStringVariable(AppsDirectoryVariable);
             if (string.IsNullOrWhiteSpace(value))
                 return null;
-            string expanded = Environment.ExpandEnvironmentVariables(WixBA.SetupModel.Engine.FormatString(value)).Trim();
-            if (Path.DirectorySeparatorChar != '\\')
-                expanded = expanded.Replace('\\', Path.DirectorySeparatorChar);
-            return StudioInstallPaths.TrimTrailingSeparators(Path.GetFullPath(expanded));
-        }
-
-        /// <summary>
-        /// The UninstallString of the HKLM uninstall entry named like this
-        /// bundle (64-bit view first), or null.
-        /// </summary>
-        private static string FindMachineWideUninstallCommand()
-        {
-            string bundleName = WixBA.SetupModel.SafeStringVariable("WixBundleName");
-            if (string.IsNullOrEmpty(bundleName))
-                return null;
-            foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
-            {
-                using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
-                using (RegistryKey uninstall = machine.OpenSubKey(UninstallKey))
-                {
-                    if (uninstall == null)
-                        continue;
-                    foreach (string subKeyName in uninstall.GetSubKeyNames())
-                    {
-                        using (RegistryKey entry = uninstall.OpenSubKey(subKeyName))
-                        {
-                            string command = entry?.GetValue("UninstallString") as string;
-                            if (!string.IsNullOrWhiteSpace(command) &&
-                                string.Equals(entry.GetValue("DisplayName") as string, bundleName, StringComparison.OrdinalIgnoreCase))
-                            {
-                                return command;
-                            }
-                        }
-                    }
-                }
-            }
-            return null;
+            return StudioInstallPaths.ExpandPath(value);
         }
 
         /// <summary>Splits "\"exe path\" args" (or "exe args") into file and arguments.</summary>

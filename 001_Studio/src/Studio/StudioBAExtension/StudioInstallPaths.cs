@@ -32,11 +32,20 @@ namespace StudioBAExtension.calnenix
                 if (string.IsNullOrWhiteSpace(value))
                     throw new InvalidOperationException("The InstallDirectory variable is not set.");
 
-                string expanded = Environment.ExpandEnvironmentVariables(WixBA.SetupModel.Engine.FormatString(value)).Trim();
-                if (Path.DirectorySeparatorChar != '\\')
-                    expanded = expanded.Replace('\\', Path.DirectorySeparatorChar);
-                return TrimTrailingSeparators(Path.GetFullPath(expanded));
+                return ExpandPath(value);
             }
+        }
+
+        /// <summary>
+        /// A folder variable's value with its [Variables] and %environment%
+        /// references expanded, made absolute, without trailing separators.
+        /// </summary>
+        internal static string ExpandPath(string value)
+        {
+            string expanded = Environment.ExpandEnvironmentVariables(WixBA.SetupModel.Engine.FormatString(value)).Trim();
+            if (Path.DirectorySeparatorChar != '\\')
+                expanded = expanded.Replace('\\', Path.DirectorySeparatorChar);
+            return TrimTrailingSeparators(Path.GetFullPath(expanded));
         }
 
         /// <summary>Sibling of the live folder the new payload is extracted to before the swap.</summary>

@@ -30,7 +30,7 @@ namespace StudioBAExtension.calnenix
                 return false;
             try
             {
-                return HasMachineWideRegistration();
+                return !string.IsNullOrWhiteSpace(FindMachineWideUninstallCommand());
             }
             catch (Exception ex)
             {
@@ -95,11 +95,15 @@ namespace StudioBAExtension.calnenix
             }
         }
 
-        private static bool HasMachineWideRegistration()
+        /// <summary>
+        /// The UninstallString of the HKLM uninstall entry named like this
+        /// bundle (64-bit view first), or null.
+        /// </summary>
+        internal static string FindMachineWideUninstallCommand()
         {
             string bundleName = WixBA.SetupModel?.SafeStringVariable("WixBundleName");
-            if (string.IsNullOrEmpty(bundleName))
-                return false;
+            if (string.IsNullOrEmpty(bundleName) || !IsRegistryAvailable())
+                return null;
             foreach (RegistryView view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
             {
                 using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
@@ -111,17 +115,17 @@ namespace StudioBAExtension.calnenix
                     {
                         using (RegistryKey entry = uninstall.OpenSubKey(subKeyName))
                         {
-                            if (entry != null &&
-                                string.Equals(entry.GetValue("DisplayName") as string, bundleName, StringComparison.OrdinalIgnoreCase) &&
-                                !string.IsNullOrWhiteSpace(entry.GetValue("UninstallString") as string))
+                            string command = entry?.GetValue("UninstallString") as string;
+                            if (!string.IsNullOrWhiteSpace(command) &&
+                                string.Equals(entry.GetValue("DisplayName") as string, bundleName, StringComparison.OrdinalIgnoreCase))
                             {
-                                return true;
+                                return command;
                             }
                         }
                     }
                 }
             }
-            return false;
+            return null;
         }
 
         private static void Log(string message)
