@@ -20,6 +20,8 @@ namespace WixInstallBA
         #region Members
 
         private const int ErrorInstallUserExit = 1602;
+        private const string InitializingPageName = "InitializingPage";
+        private bool _initializing;
 
         #endregion
 
@@ -119,6 +121,12 @@ namespace WixInstallBA
 
         protected override void OnDetectComplete(DetectCompleteEventArgs e)
         {
+            // the initializing page covers the first page while detecting
+            if (this._initializing)
+            {
+                this._initializing = false;
+                SetupView.ButtonClick_PageChange_ModalBack(null, null, false);
+            }
             base.OnDetectComplete(e);
             if (e.Status < 0 || SetupViewModel.ForceFailureAtDetect)
             {
@@ -309,6 +317,8 @@ namespace WixInstallBA
             SetupView = new SetupView(SetupViewModel, configuration);
             string sequence = SetupModel.SafeStringVariable("BeUISequence");
             SetupView.Show(sequence.Length > 0 ? sequence : SequenceName(this.Command.Action));
+            this._initializing = SetupView.GetPageByName(InitializingPageName) != null;
+            SetupView.ButtonClick_PageChange_Modal(null, null, SetupView.GetPageByName(InitializingPageName), false);
             this.Engine.Detect();
             Dispatcher.Run();
             this.Engine.Quit(SetupModel.Result);
