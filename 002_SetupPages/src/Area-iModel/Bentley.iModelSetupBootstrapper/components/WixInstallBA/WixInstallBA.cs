@@ -317,8 +317,9 @@ namespace WixInstallBA
             SetupView = new SetupView(SetupViewModel, configuration);
             string sequence = SetupModel.SafeStringVariable("BeUISequence");
             SetupView.Show(sequence.Length > 0 ? sequence : SequenceName(this.Command.Action));
-            this._initializing = SetupView.GetPageByName(InitializingPageName) != null;
-            SetupView.ButtonClick_PageChange_Modal(null, null, SetupView.GetPageByName(InitializingPageName), false);
+            System.Windows.Controls.Grid initializingPage = SetupView.GetPageByName(InitializingPageName);
+            this._initializing = initializingPage != null;
+            SetupView.ButtonClick_PageChange_Modal(null, null, initializingPage, false);
             this.Engine.Detect();
             Dispatcher.Run();
             this.Engine.Quit(SetupModel.Result);
