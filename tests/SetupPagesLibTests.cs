@@ -63,7 +63,7 @@ namespace WixInstallBA.Tests
             using (var bundle = new TestBundle())
             {
                 string layout = Path.Combine(bundle.Root, "layout");
-                Assert.Equal(0, bundle.Run("-quiet", "-layout", layout));
+                Assert.Equal(0, bundle.Run("-quiet", "-layout", layout, "BeLayoutDisplay=None"));
                 var fromBundle = new CustomWorkSpacesViewModel();
                 WixInstallBA.SetupModel.PlannedAction = WixToolset.BootstrapperApplicationApi.LaunchAction.Modify;
                 Assert.True(fromBundle.IsCustomWorkSpaceEditEnabled);
@@ -132,9 +132,13 @@ namespace WixInstallBA.Tests
                 bundle.Run("-quiet", "-layout", Path.Combine(bundle.Root, "layout"), "BeBuddiUrl=" + url);
                 var viewModel = new ProxyAuthenticationViewModel();
 
-                Assert.Throws<WebException>(() => global::WixInstallBA.ResolveExternalPayload.Instance.TryBuddiConnection(new NetworkCredential("user", "wrong")));
+                // the check waits until the proxy page's credentials work
+                Task check = Task.Run(() => Assert.Throws<WebException>(() => global::WixInstallBA.ResolveExternalPayload.Instance.TryBuddiConnection(null)));
                 Assert.True(server.Wait(5000));
+                Assert.False(check.Wait(200));
                 Assert.True(viewModel.IsProxyAuthenticationNeeded);
+                ProxyAuthenticationViewModel.Are.Set();
+                Assert.True(check.Wait(5000));
                 Assert.False(global::WixInstallBA.ResolveExternalPayload.Instance.IsInternet);
             }
         }

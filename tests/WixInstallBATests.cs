@@ -34,6 +34,33 @@ namespace WixInstallBA.Tests
         }
 
         [Fact]
+        public void ARestartThePackageAsksForIsRequestedOnlyWhenAllowedAtCompletion()
+        {
+            using (var bundle = new TestBundle())
+            {
+                bundle.Register("Package", "Main", ("Restart", "yes"));
+                Assert.Equal(0, bundle.Run("-quiet", "-install"));
+                Assert.DoesNotContain("requests a restart", bundle.Log);
+
+                Assert.Equal(0, bundle.Run("-quiet", "-repair", "BeRestartAllowedAtCompletion=1"));
+                Assert.Contains("requests a restart", bundle.Log);
+            }
+        }
+
+        [Fact]
+        public void LayoutOfAnInstalledBundleMakesTheLayout()
+        {
+            using (var bundle = new TestBundle())
+            {
+                Assert.Equal(0, bundle.Run("-quiet", "-install"));
+                string layout = Path.Combine(bundle.Root, "layout");
+                Assert.Equal(0, bundle.Run("-quiet", "-layout", layout));
+                Assert.True(File.Exists(Path.Combine(layout, "BootstrapperApplicationData.xml")));
+                Assert.True(File.Exists(Path.Combine(layout, "LayoutSettings.xml")));
+            }
+        }
+
+        [Fact]
         public void ExportedSelectionsImportedByTheCommandLineReachThePlan()
         {
             using (var bundle = new TestBundle())

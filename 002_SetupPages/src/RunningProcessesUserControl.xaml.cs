@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using WixInstallBAControls;
 using WixToolset.BootstrapperApplicationApi;
@@ -39,7 +40,10 @@ namespace SetupPagesLib
             }
 
             ShowRunningApps(runningApps);
+            // any cancel of the setup ends the wait
+            RegisteredWaitHandle cancelWait = ThreadPool.RegisterWaitForSingleObject(WixInstallBA.WixInstallBA.SetupModel.CancelledEvent, (state, timedOut) => runningApps.Cancel(), null, Timeout.Infinite, true);
             e.Result = runningApps.Wait() == WixInstallBA.RunningAppResult.Cancelled ? Result.Cancel : Result.Retry;
+            cancelWait.Unregister(null);
         }
 
         /// <summary>

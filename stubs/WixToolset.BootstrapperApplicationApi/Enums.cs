@@ -29,4 +29,6 @@ namespace WixToolset.BootstrapperApplicationApi
     public enum BOOTSTRAPPER_MSI_FILE_VERSIONING { Missing, Older, Equal, All }
 
     public enum BOOTSTRAPPER_EXECUTEPROCESSCANCEL_ACTION { Abandon, Wait }
+
+    public enum BOOTSTRAPPER_SHUTDOWN_ACTION { None, Restart }
 }

@@ -176,6 +176,6 @@ namespace WixToolset.BootstrapperApplicationApi
 
     public class ShutdownEventArgs : EventArgs
     {
-        public int Action { get; set; }
+        public BOOTSTRAPPER_SHUTDOWN_ACTION Action { get; set; }
     }
 }

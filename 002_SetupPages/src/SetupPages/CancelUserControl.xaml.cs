@@ -137,7 +137,7 @@ namespace SetupPagesLib
                 _stopWatch.Stop();
             }
 
-            if (this.CancelPage.Visibility == Visibility.Visible)
+            if (this.Dispatcher.Invoke(() => this.CancelPage.Visibility) == Visibility.Visible)
             {
                 _stopWatch.Start();
 

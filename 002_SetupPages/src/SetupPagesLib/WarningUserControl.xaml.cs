@@ -190,7 +190,7 @@ namespace SetupPagesLib
                 watch.Stop();
             }
 
-            if (WarningPage.Visibility == Visibility.Visible)
+            if (Dispatcher.Invoke(() => WarningPage.Visibility) == Visibility.Visible)
             {
                 watch.Start();
                 WixInstallBA.WixInstallBA.SetupModel.Engine.Log(LogLevel.Standard, "WaitWarningStarted");

@@ -38,6 +38,9 @@ namespace SetupPagesLib
 
             _isProxyAuthenticationNeeded = true;
             OnPropertyChanged(nameof(IsProxyAuthenticationNeeded));
+
+            // the apply goes on once the proxy page's credentials work, or the user cancels
+            WaitHandle.WaitAny(new WaitHandle[] { Are, WixInstallBA.SetupModel.CancelledEvent });
         }
 
         public static AutoResetEvent Are = new AutoResetEvent(false);

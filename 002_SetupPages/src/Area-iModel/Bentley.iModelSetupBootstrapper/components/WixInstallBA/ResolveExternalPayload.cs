@@ -72,6 +72,11 @@ namespace WixInstallBA
             {
                 this.IsInternet = true;
             }
+            if (credential != null)
+            {
+                // what the process downloads next goes through the proxy with the credentials that worked
+                WebRequest.DefaultWebProxy = request.Proxy;
+            }
         }
     }
 }

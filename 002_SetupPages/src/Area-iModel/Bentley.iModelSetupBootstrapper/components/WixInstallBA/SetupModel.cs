@@ -11,6 +11,7 @@ namespace WixInstallBA
     using System.Collections.Generic;
     using System.IO;
     using System.Linq;
+    using System.Threading;
     using System.Xml.Linq;
     using WixToolset.BootstrapperApplicationApi;
 
@@ -19,6 +20,7 @@ namespace WixInstallBA
         #region Members
 
         private readonly WixInstallBA _application;
+        private readonly ManualResetEvent _cancelled = new ManualResetEvent(false);
         private LaunchAction _plannedAction;
 
         #endregion
@@ -31,6 +33,7 @@ namespace WixInstallBA
             this._plannedAction = application.Command.Action;
             this.BootstrapperApplicationData = new BaManifestData(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
             this.LayoutSettings = new LayoutSettings(this);
+            this.Display = this.LayoutSettings.ImageDisplay ?? application.Command.Display;
         }
         #endregion
 
@@ -50,13 +53,21 @@ namespace WixInstallBA
 
         public IBootstrapperCommand Command => this._application.Command;
 
-        public Display Display => this.Command.Display;
+        /// <summary>The run's display: a layout image's own (LayoutSettings.xml), else the command's.</summary>
+        public Display Display { get; }
 
         public BaManifestData BootstrapperApplicationData { get; }
 
         public LayoutSettings LayoutSettings { get; }
 
-        public bool IsInstallationCancelled { get; set; }
+        public bool IsInstallationCancelled
+        {
+            get { return this._cancelled.WaitOne(0); }
+            set { if (value) { this._cancelled.Set(); } else { this._cancelled.Reset(); } }
+        }
+
+        /// <summary>Set once the user cancels: the waits of the engine thread end on it.</summary>
+        public WaitHandle CancelledEvent => this._cancelled;
 
         public bool IsWin64Bundle => this.BootstrapperApplicationData.Win64;
 
@@ -146,6 +157,21 @@ namespace WixInstallBA
             this.BundlePropertyChanged?.Invoke(this, name, value);
         }
 
+        // ---------------------------------------------------------------
+        //  Method : - RaiseBundlePropertiesChanged()
+        // ---------------------------------------------------------------
+        // Summary :
+        //  raises BundlePropertyChanged once for each variable of the
+        //  bundle, so the view models learn the bundle's own values
+        // ---------------------------------------------------------------
+        internal void RaiseBundlePropertiesChanged()
+        {
+            foreach (string name in this.BootstrapperApplicationData.Variables)
+            {
+                this.BundlePropertyChanged?.Invoke(this, name, this.SafeStringVariable(name));
+            }
+        }
+
         #endregion
     }
 
@@ -164,6 +190,7 @@ namespace WixInstallBA
             this.WixPackageProperties = root.Elements().Where(e => e.Name.LocalName == "WixPackageProperties")
                 .Select(e => new WixPackageProperty { Package = (string)e.Attribute("Package"), Vital = (string)e.Attribute("Vital") }).ToList();
             this.WixPackageFeatureInfo = root.Elements().Where(e => e.Name.LocalName == "WixPackageFeatureInfo").ToList();
+            this.Variables = root.Elements().Where(e => e.Name.LocalName == "Variable").Select(e => (string)e.Attribute("Name")).ToList();
         }
 
         public bool Win64 { get; }
@@ -171,6 +198,9 @@ namespace WixInstallBA
         public IEnumerable<WixPackageProperty> WixPackageProperties { get; }
 
         internal IList<XElement> WixPackageFeatureInfo { get; }
+
+        /// <summary>The names of the bundle's variables.</summary>
+        internal IList<string> Variables { get; }
     }
 
     public class WixPackageProperty
@@ -199,6 +229,10 @@ namespace WixInstallBA
         }
 
         public bool CurrentImageIsLayout => File.Exists(this._model.ExpandStringVariables("[WixBundleOriginalSourceFolder]" + FileName));
+
+        /// <summary>The display mode the layout image was made for; null outside a layout image.</summary>
+        internal Display? ImageDisplay => this.CurrentImageIsLayout &&
+            Enum.TryParse((string)XDocument.Load(this._model.ExpandStringVariables("[WixBundleOriginalSourceFolder]" + FileName)).Root.Attribute("Display"), out Display display) ? display : (Display?)null;
 
         /// <summary>Writes the layout's display mode into the layout that was made.</summary>
         internal void Save()

@@ -66,6 +66,7 @@ namespace WixInstallBA
                     return;
                 }
                 this._applyStarted = true;
+                this.IsApplying = true;
                 this._model.Engine.Plan(this._model.PlannedAction);
             });
             this.MaintenanceCommand = new RelayCommand(param => this.SelectMaintenanceAction((LaunchAction)Enum.Parse(typeof(LaunchAction), param.ToString())));
@@ -117,6 +118,9 @@ namespace WixInstallBA
         public string NextButtonText => "Next";
 
         public bool ForceFailureAtDetect { get; set; }
+
+        /// <summary>Plan and apply run: a cancel lets the engine stop, and the run ends after ApplyComplete.</summary>
+        internal bool IsApplying { get; set; }
 
         public bool IsDefaultInstallationSequence { get; set; }
 

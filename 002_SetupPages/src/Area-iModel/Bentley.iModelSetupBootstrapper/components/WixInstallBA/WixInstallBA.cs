@@ -9,8 +9,10 @@
 namespace WixInstallBA
 {
     using System;
+    using System.Globalization;
     using System.IO;
     using System.IO.Compression;
+    using System.Threading;
     using System.Windows.Threading;
     using global::WixInstallBA.CLI;
     using WixToolset.BootstrapperApplicationApi;
@@ -19,7 +21,7 @@ namespace WixInstallBA
     {
         #region Members
 
-        private const int ErrorInstallUserExit = 1602;
+        internal const int ErrorInstallUserExit = 1602;
         private const string InitializingPageName = "InitializingPage";
         private bool _initializing;
 
@@ -36,8 +38,11 @@ namespace WixInstallBA
         public static Dispatcher WixInstallBADispatcher { get; private set; }
 
         /// <summary>A window shows for Full, and for Passive where WPF runs (Windows).</summary>
-        private bool HasDisplay => this.Command.Display == Display.Full ||
-            (this.Command.Display == Display.Passive && Environment.OSVersion.Platform == PlatformID.Win32NT);
+        private bool HasDisplay => SetupModel.Display == Display.Full ||
+            (SetupModel.Display == Display.Passive && Environment.OSVersion.Platform == PlatformID.Win32NT);
+
+        /// <summary>No one answers the pages: detect goes on to plan and apply, and the run ends after apply.</summary>
+        private bool IsUnattended => !this.HasDisplay || SetupModel.Display == Display.Passive;
 
         #endregion
 
@@ -85,6 +90,12 @@ namespace WixInstallBA
             SetupView = null;
             SessionMutex.Take(this.Engine.FormatString("[WixBundleName]"));
             SetupModel = new SetupModel(this);
+            string culture = SetupModel.SafeStringVariable("BeBundleCulture");
+            if (culture.Length > 0)
+            {
+                // the language chosen before a relaunch
+                CultureInfo.DefaultThreadCurrentUICulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
+            }
             SetupViewModel = new SetupViewModel(SetupModel);
             var configuration = new SetupConfiguration(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
             foreach (string extensionType in configuration.ExtensionTypes)
@@ -134,8 +145,9 @@ namespace WixInstallBA
                 {
                     SetupViewModel.SetInstallFailedWithMessage(ToResult(e.Status), string.Format("Detection failed with 0x{0:X8}.", e.Status));
                 }
+                SetupViewModel.ZipPathAllLogFiles = ZipLogFiles();
             }
-            else if (SetupViewModel.InstallState == InstallState.Present)
+            else if (SetupViewModel.InstallState == InstallState.Present && this.Command.Action != LaunchAction.Layout)
             {
                 SetupViewModel.InstallState = InstallState.Applied;
             }
@@ -144,12 +156,13 @@ namespace WixInstallBA
             {
                 CliConfigFile.Import(SetupViewModel);
             }
+            SetupModel.RaiseBundlePropertiesChanged();
 
-            if (!this.HasDisplay)
+            if (this.IsUnattended)
             {
                 if (SetupViewModel.InstallState == InstallState.Failure)
                 {
-                    this.Engine.Quit(SetupModel.Result);
+                    this.EndRun();
                 }
                 else
                 {
@@ -166,6 +179,7 @@ namespace WixInstallBA
                 ResolveExternalPayload.Instance.CheckConnection();
             }
             base.OnApplyBegin(e);
+            e.Cancel |= SetupModel.IsInstallationCancelled;
         }
 
         protected override void OnPlanMsiFeature(PlanMsiFeatureEventArgs e)
@@ -219,7 +233,7 @@ namespace WixInstallBA
             {
                 var warning = new WarningViewModel(e.ErrorMessage);
                 SetupViewModel.WarningViewModel = warning;
-                warning.Answered.Wait();
+                WaitHandle.WaitAny(new[] { warning.Answered.WaitHandle, SetupModel.CancelledEvent });
                 e.Result = warning.Result;
             }
         }
@@ -234,6 +248,7 @@ namespace WixInstallBA
         // ---------------------------------------------------------------
         protected override void OnApplyComplete(ApplyCompleteEventArgs e)
         {
+            SetupViewModel.IsApplying = false;
             SetupViewModel.RestartRequired = e.Restart == ApplyRestart.RestartRequired;
             if (SetupViewModel.InstallState != InstallState.Failure)
             {
@@ -264,14 +279,19 @@ namespace WixInstallBA
 
             base.OnApplyComplete(e);
             SetupViewModel.ZipPathAllLogFiles = ZipLogFiles();
-            if (!this.HasDisplay)
+            if (this.IsUnattended || SetupViewModel.InstallState == InstallState.Cancelled)
             {
-                this.Engine.Quit(SetupModel.Result);
+                this.EndRun();
             }
         }
 
         protected override void OnShutdown(ShutdownEventArgs e)
         {
+            // Restart Now on the finish page
+            if (SetupViewModel.RestartRequired && SetupModel.SafeStringVariable("BeRestartAllowedAtCompletion") == "1")
+            {
+                e.Action = BOOTSTRAPPER_SHUTDOWN_ACTION.Restart;
+            }
             base.OnShutdown(e);
             SessionMutex.GetSessionMutex().ReleaseMutex();
         }
@@ -279,6 +299,19 @@ namespace WixInstallBA
         #endregion
 
         #region Methods (private)
+
+        /// <summary>Ends the run with its result: the window closes, or the engine quits.</summary>
+        private void EndRun()
+        {
+            if (SetupView != null)
+            {
+                SetupView.Close();
+            }
+            else
+            {
+                this.Engine.Quit(SetupModel.Result);
+            }
+        }
 
         private static int ToResult(int status)
         {
@@ -318,8 +351,9 @@ namespace WixInstallBA
             string sequence = SetupModel.SafeStringVariable("BeUISequence");
             SetupView.Show(sequence.Length > 0 ? sequence : SequenceName(this.Command.Action));
             System.Windows.Controls.Grid initializingPage = SetupView.GetPageByName(InitializingPageName);
-            this._initializing = initializingPage != null;
-            SetupView.ButtonClick_PageChange_Modal(null, null, initializingPage, false);
+            this._initializing = initializingPage != null && !this.IsUnattended;
+            // a passive run shows its progress from the start
+            SetupView.ButtonClick_PageChange_Modal(null, null, this.IsUnattended ? SetupView.ProgressPage : initializingPage, false);
             this.Engine.Detect();
             Dispatcher.Run();
             this.Engine.Quit(SetupModel.Result);

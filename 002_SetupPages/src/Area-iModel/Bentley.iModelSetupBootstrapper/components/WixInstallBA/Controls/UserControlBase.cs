@@ -83,8 +83,8 @@ namespace WixInstallBAControls
         //  Method : - ButtonClick_CancelApplication(…)
         // ---------------------------------------------------------------
         // Summary :
-        //  the user cancels the setup: a running apply stops, the
-        //  application ends
+        //  the user cancels the setup: a running apply stops and the
+        //  run ends after ApplyComplete; before apply it ends at once
         // ---------------------------------------------------------------
         protected void ButtonClick_CancelApplication(object sender, RoutedEventArgs e)
         {
@@ -92,6 +92,13 @@ namespace WixInstallBAControls
             {
                 WixInstallBA.SetupModel.IsInstallationCancelled = true;
                 WixInstallBA.SetupViewModel.WarningViewModel?.SetResult(WixToolset.BootstrapperApplicationApi.Result.Cancel);
+                if (WixInstallBA.SetupViewModel.IsApplying)
+                {
+                    // back to the progress the page covered, which no longer holds the engine
+                    WixInstallBA.SetupView?.ButtonClick_PageChange_ModalBack(sender, e, false);
+                    return;
+                }
+                WixInstallBA.SetupModel.Result = WixInstallBA.ErrorInstallUserExit;
             }
             WixInstallBA.SetupView?.Close();
         }
