@@ -50,5 +50,19 @@ namespace WixInstallBA.Tests
                 Assert.Equal("Absent", bundle.State("Feature", "B"));
             }
         }
+
+        [Fact]
+        public void ImportedParentLineAfterItsChildsLeavesEachFeatureAsItsLineSays()
+        {
+            using (var bundle = new TestBundle(Path.Combine(System.AppContext.BaseDirectory, "SetupPagesExample")))
+            {
+                string file = Path.Combine(bundle.Root, "features.cfg");
+                File.WriteAllLines(file, new[] { "DatasetImperial=0", "DatasetMetric=1", "Datasets=1" });
+                Assert.Equal(0, bundle.Run("-quiet", "-install", "BeConfigFile=" + file));
+                Assert.Equal("Absent", bundle.State("Feature", "DatasetImperial"));
+                Assert.Equal("Local", bundle.State("Feature", "DatasetMetric"));
+                Assert.Equal("Local", bundle.State("Feature", "Datasets"));
+            }
+        }
     }
 }

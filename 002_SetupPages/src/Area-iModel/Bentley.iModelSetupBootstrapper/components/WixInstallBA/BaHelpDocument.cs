@@ -21,10 +21,10 @@ namespace WixInstallBA
             Process.Start(WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument")));
         }
 
-        /// <summary>Opens the help document at its package cache topic.</summary>
+        /// <summary>Opens the help document at its package cache topic (PackageCacheHtmlHelpPageGuid).</summary>
         public static void LaunchPackageCacheHelpPageChild()
         {
-            Process.Start(WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument")) + "#PackageCache");
+            Process.Start(WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument")) + "#" + WixInstallBA.SetupModel.SafeStringVariable("PackageCacheHtmlHelpPageGuid"));
         }
     }
 }

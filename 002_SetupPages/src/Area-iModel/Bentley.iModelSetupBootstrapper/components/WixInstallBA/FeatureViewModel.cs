@@ -182,6 +182,14 @@ namespace WixInstallBA
         public DatasetViewModel(FeatureViewModel featureViewModel)
         {
             this.FeatureViewModel = featureViewModel;
+            // the feature may change elsewhere (the feature tree, an import): the check box follows
+            featureViewModel.PropertyChanged += (sender, e) =>
+            {
+                if (e.PropertyName == nameof(FeatureViewModel.IsChecked))
+                {
+                    this.OnPropertyChanged(nameof(this.IsChecked));
+                }
+            };
         }
 
         public FeatureViewModel FeatureViewModel { get; }

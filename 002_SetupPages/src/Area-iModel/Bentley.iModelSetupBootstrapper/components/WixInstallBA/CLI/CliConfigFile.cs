@@ -15,7 +15,7 @@ namespace WixInstallBA.CLI
     {
         private static readonly SortedDictionary<string, string> s_exportDictionary = new SortedDictionary<string, string>();
 
-        public static string ExportFileDirectory { get; set; } = string.Empty;
+        public static string ExportFileDirectory { get; set; } = System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments);
 
         public static bool IsImport => !string.IsNullOrEmpty(WixInstallBA.SetupModel.SafeStringVariable("BeConfigFile"));
 
@@ -49,7 +49,8 @@ namespace WixInstallBA.CLI
             {
                 return;
             }
-            foreach (string line in File.ReadAllLines(WixInstallBA.SetupModel.SafeStringVariable("BeConfigFile")))
+            // parents first: checking a parent checks its children, whose own lines come after
+            foreach (string line in File.ReadAllLines(WixInstallBA.SetupModel.SafeStringVariable("BeConfigFile")).OrderBy(line => Depth(setupViewModel, line)))
             {
                 string[] pair = line.Split('=');
                 if (pair.Length == 2 && setupViewModel.FeatureIdToFeatureViewModelMap.TryGetValue(pair[0].Trim(), out FeatureViewModel feature))
@@ -57,6 +58,18 @@ namespace WixInstallBA.CLI
                     feature.IsChecked = pair[1].Trim() == "1";
                 }
             }
+        }
+
+        /// <summary>The number of parents of the feature a Feature=1|0 line names.</summary>
+        private static int Depth(SetupViewModel setupViewModel, string line)
+        {
+            setupViewModel.FeatureIdToFeatureViewModelMap.TryGetValue(line.Split('=')[0].Trim(), out FeatureViewModel feature);
+            int depth = 0;
+            for (; feature?.Parent != null; feature = feature.Parent)
+            {
+                depth++;
+            }
+            return depth;
         }
     }
 }

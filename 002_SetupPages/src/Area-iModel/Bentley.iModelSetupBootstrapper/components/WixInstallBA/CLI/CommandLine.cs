@@ -36,6 +36,11 @@ namespace WixInstallBA.CLI
             {
                 string name = tokens[i].TrimStart('-', '/').ToLowerInvariant();
                 bool isSwitch = tokens[i].StartsWith("-", StringComparison.Ordinal) || tokens[i].StartsWith("/", StringComparison.Ordinal);
+                if (isSwitch && name == "layout" && i + 1 < tokens.Count && "-/".IndexOf(tokens[i + 1][0]) < 0)
+                {
+                    // its folder (Burn takes the next argument that is not a switch)
+                    i++;
+                }
                 if (tokens[i].StartsWith("BeBundleCulture=", StringComparison.OrdinalIgnoreCase) || (isSwitch && s_actionSwitches.Contains(name)))
                 {
                     continue;

@@ -28,7 +28,7 @@ namespace WixInstallBAControls
     {
         #region Members
 
-        private const string LicenseAgreementDocument = "[WixBundleOriginalSourceFolder]Eula.rtf";
+        private const string LicenseAgreementDocument = "Eula.rtf";
 
         private static readonly Regex s_hyperlinkRegex = new Regex("<hyperlink>(.*?)<\\/hyperlink>", RegexOptions.IgnoreCase);
 
@@ -192,7 +192,8 @@ namespace WixInstallBAControls
         {
             try
             {
-                string document = WixInstallBA.SetupModel.Engine.FormatString(LicenseAgreementDocument);
+                // beside the application, where the Eula pages read it
+                string document = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, LicenseAgreementDocument);
                 if (!File.Exists(document))
                 {
                     Log(LogLevel.Error, "License agreement document not found: " + document);
