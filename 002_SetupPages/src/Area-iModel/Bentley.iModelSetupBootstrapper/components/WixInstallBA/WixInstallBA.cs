@@ -85,6 +85,11 @@ namespace WixInstallBA
             SetupView = null;
             SessionMutex.Take(this.Engine.FormatString("[WixBundleName]"));
             SetupModel = new SetupModel(this);
+            if (!SetupModel.IsWixVariableExists("WixExtractedTempFolder"))
+            {
+                // the application's own files (RedefineWixPackageCacheExe.exe) are beside it
+                SetupModel.SetStringVariable("WixExtractedTempFolder", AppDomain.CurrentDomain.BaseDirectory);
+            }
             SetupViewModel = new SetupViewModel(SetupModel);
             var configuration = new SetupConfiguration(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
             foreach (string extensionType in configuration.ExtensionTypes)
