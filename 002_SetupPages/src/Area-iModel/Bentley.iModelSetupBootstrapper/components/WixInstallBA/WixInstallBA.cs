@@ -96,6 +96,11 @@ namespace WixInstallBA
                 // the language chosen before a relaunch
                 CultureInfo.DefaultThreadCurrentUICulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(culture);
             }
+            if (!SetupModel.IsWixVariableExists("WixExtractedTempFolder"))
+            {
+                // the application's own files (RedefineWixPackageCacheExe.exe) are beside it
+                SetupModel.SetStringVariable("WixExtractedTempFolder", AppDomain.CurrentDomain.BaseDirectory);
+            }
             SetupViewModel = new SetupViewModel(SetupModel);
             var configuration = new SetupConfiguration(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
             foreach (string extensionType in configuration.ExtensionTypes)
