@@ -40,8 +40,12 @@ namespace WixInstallBA.Tests
             File.WriteAllText(Path.Combine(Live(bundle), "old-only.txt"), "old");
         }
 
-        private static int StagedUpdate(TestBundle bundle) =>
-            RunStudio(bundle, "-quiet", "-install", "StagedPackageId=iTwinStudio", "StudioUpdateSignalDir=" + Path.Combine(bundle.Root, "signal"));
+        /// <summary>Without <paramref name="installDirectoryArgument"/>, InstallDirectory is the bundle data's.</summary>
+        private static int StagedUpdate(TestBundle bundle, bool installDirectoryArgument = true)
+        {
+            string[] args = { "-quiet", "-install", "StagedPackageId=iTwinStudio", "StudioUpdateSignalDir=" + Path.Combine(bundle.Root, "signal") };
+            return installDirectoryArgument ? RunStudio(bundle, args) : bundle.Run(args);
+        }
 
         [Fact]
         public void SecondInstanceWhileTheSessionMutexIsHeldCancelsDetection()
@@ -134,17 +138,28 @@ namespace WixInstallBA.Tests
             }
         }
 
-        [Fact]
-        public void ProcessRunningFromTheInstallFolderIsWaitedForBeforeTheSwap()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ProcessRunningFromTheInstallFolderIsWaitedForBeforeTheSwap(bool formattedInBundleData)
         {
             using (var bundle = NewStudioBundle())
             {
                 InstallOld(bundle);
+                if (formattedInBundleData)
+                {
+                    // the bundle's InstallDirectory default names the same folder as a formatted value
+                    string data = Path.Combine(bundle.Folder, "BootstrapperApplicationData.xml");
+                    XDocument document = XDocument.Load(data);
+                    document.Root.Elements("Variable").Single(v => (string)v.Attribute("Name") == "InstallDirectory")
+                        .SetAttributeValue("Value", "[TempFolder]" + Path.GetRelativePath(Path.GetTempPath(), Live(bundle)));
+                    document.Save(data);
+                }
                 string sleep = Path.Combine(Live(bundle), "sleep");
                 File.Copy("/bin/sleep", sleep);
                 using (Process studio = Process.Start(sleep, "2"))
                 {
-                    Assert.Equal(0, StagedUpdate(bundle));
+                    Assert.Equal(0, StagedUpdate(bundle, !formattedInBundleData));
                     Assert.True(studio.HasExited); // the run alone takes far less than 2 s
                 }
                 Assert.Contains("waiting for 1 Studio process(es) under " + Live(bundle), bundle.Log);
