@@ -30,7 +30,9 @@ namespace WixInstallBA.Tests
         private static int RunStudio(TestBundle bundle, params string[] args) =>
             bundle.Run(args.Concat(new[] { "InstallDirectory=" + Live(bundle), "StudioAppsDirectory=" + Path.Combine(bundle.Root, "Apps") }).ToArray());
 
-        /// <summary>An installed Studio whose live folder holds the old files.</summary>
+        private static string App(TestBundle bundle) => Path.Combine(bundle.Root, "Apps", "SomeApp");
+
+        /// <summary>An installed Studio whose live folder holds the old files, with one installed app.</summary>
         private static void InstallOld(TestBundle bundle)
         {
             new XElement("Registration", new XAttribute("Installed", "yes"),
@@ -38,6 +40,8 @@ namespace WixInstallBA.Tests
             Directory.CreateDirectory(Live(bundle));
             File.WriteAllText(Path.Combine(Live(bundle), "iTwinStudio.exe"), "old");
             File.WriteAllText(Path.Combine(Live(bundle), "old-only.txt"), "old");
+            Directory.CreateDirectory(App(bundle));
+            File.WriteAllText(Path.Combine(App(bundle), "app.json"), "{}");
         }
 
         /// <summary>Without <paramref name="installDirectoryArgument"/>, InstallDirectory is the bundle data's.</summary>
@@ -47,13 +51,17 @@ namespace WixInstallBA.Tests
             return installDirectoryArgument ? RunStudio(bundle, args) : bundle.Run(args);
         }
 
-        [Fact]
-        public void SecondInstanceWhileTheSessionMutexIsHeldCancelsDetection()
+        /// <summary>A refused install or quiet uninstall leaves the installed Studio and its apps as they were.</summary>
+        [Theory]
+        [InlineData("-install")]
+        [InlineData("-uninstall")]
+        public void SecondInstanceWhileTheSessionMutexIsHeldCancelsDetection(string action)
         {
             using (var bundle = NewStudioBundle())
             using (var held = new ManualResetEventSlim())
             using (var release = new ManualResetEventSlim())
             {
+                InstallOld(bundle);
                 // a mutex belongs to the thread that took it: another thread holds it for the run
                 var holder = new Thread(() =>
                 {
@@ -69,7 +77,7 @@ namespace WixInstallBA.Tests
                 held.Wait();
                 try
                 {
-                    Assert.Equal(-1, RunStudio(bundle, "-quiet", "-install"));
+                    Assert.Equal(-1, RunStudio(bundle, "-quiet", action));
                 }
                 finally
                 {
@@ -78,7 +86,8 @@ namespace WixInstallBA.Tests
                 }
                 Assert.Equal(global::WixInstallBA.Properties.Resources.Error_AnotherSessionIsRunning, WixInstallBA.SetupViewModel.ErrorMessage);
                 Assert.Contains("Detect cancelled", bundle.Log);
-                Assert.False(Directory.Exists(Live(bundle)));
+                Assert.Equal("old", File.ReadAllText(Path.Combine(Live(bundle), "iTwinStudio.exe")));
+                Assert.True(File.Exists(Path.Combine(App(bundle), "app.json")));
             }
         }
 
@@ -173,10 +182,8 @@ namespace WixInstallBA.Tests
             using (var bundle = NewStudioBundle())
             {
                 InstallOld(bundle);
-                Directory.CreateDirectory(Path.Combine(bundle.Root, "Apps", "SomeApp"));
-                File.WriteAllText(Path.Combine(bundle.Root, "Apps", "SomeApp", "app.json"), "{}");
                 Assert.Equal(0, RunStudio(bundle, "-quiet", "-uninstall"));
-                Assert.False(Directory.Exists(Path.Combine(bundle.Root, "Apps", "SomeApp")));
+                Assert.False(Directory.Exists(App(bundle)));
                 Assert.False(Directory.Exists(Live(bundle)));
                 Assert.Equal("Absent", bundle.State("Package", "iTwinStudio"));
             }

@@ -166,7 +166,8 @@ namespace StudioBAExtension.calnenix
             InstallerDiagnostics.Log(_detectedRelatedBundlePackages.Count == 0 ? "DetectComplete related bundle packages: <none>" : "DetectComplete related bundle packages: " + string.Join(" || ", _detectedRelatedBundlePackages));
             StudioDowngradeSupport.PersistLayoutIfNeeded();
 
-            if (WixInstallBA.WixInstallBA.SetupModel.PlannedAction == LaunchAction.Uninstall)
+            // Only a run whose detection succeeded uninstalls the apps (a run refused at DetectBegin fails here).
+            if (e.Status >= 0 && WixInstallBA.WixInstallBA.SetupModel.PlannedAction == LaunchAction.Uninstall)
             {
                 StudioUninstallSupport.UninstallAppsIfSilent();
             }
