@@ -23,9 +23,6 @@ namespace StudioBAExtension.calnenix
         /// </summary>
         internal static void Extract(string targetDirectory)
         {
-            if (string.IsNullOrWhiteSpace(targetDirectory))
-                throw new ArgumentException("No target directory to extract the Studio payload to.", nameof(targetDirectory));
-
             string archive = ResolveArchivePath();
             WixBA.SetupModel.Engine.Log(LogLevel.Standard, "StudioBAExtension extracting Studio payload " + archive + " to " + targetDirectory);
 
@@ -36,16 +33,13 @@ namespace StudioBAExtension.calnenix
                 string target = StudioInstallPaths.ToLongPath(targetDirectory);
                 StudioInstallPaths.DeleteDirectoryIfExists(targetDirectory);
                 Directory.CreateDirectory(target);
-                string targetRoot = Path.GetFullPath(target).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 int files = 0;
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string relative = entry.FullName.Replace('\\', '/').TrimStart('/');
                     if (relative.Length == 0)
                         continue;
-                    string destination = Path.GetFullPath(Path.Combine(target, relative.Replace('/', Path.DirectorySeparatorChar)));
-                    if (!destination.StartsWith(targetRoot, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidDataException("The Studio payload entry '" + entry.FullName + "' lies outside the target directory.");
+                    string destination = Path.Combine(target, relative.Replace('/', Path.DirectorySeparatorChar));
                     if (relative.EndsWith("/", StringComparison.Ordinal))
                     {
                         Directory.CreateDirectory(destination);

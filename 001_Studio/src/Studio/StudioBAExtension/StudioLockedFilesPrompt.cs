@@ -106,7 +106,6 @@ namespace StudioBAExtension.calnenix
             var answered = new ManualResetEventSlim(false);
             bool accepted = false;
             bool failed = false;
-            DispatcherFrame frame = null;
             Action show = () =>
             {
                 try
@@ -119,16 +118,12 @@ namespace StudioBAExtension.calnenix
                         {
                             accepted = true;
                             answered.Set();
-                            if (frame != null)
-                                frame.Continue = false;
                             return (true, (string)null);
                         },
                         () =>
                         {
                             accepted = false;
                             answered.Set();
-                            if (frame != null)
-                                frame.Continue = false;
                         },
                         WixInstallBA.SetupView.DialogType.YesNoButtons);
                 }
@@ -140,23 +135,11 @@ namespace StudioBAExtension.calnenix
                 }
             };
 
-            if (dispatcher.CheckAccess())
+            dispatcher.BeginInvoke(show);
+            while (!answered.Wait(AnswerPollIntervalMs))
             {
-                // Already on the UI thread: keep the UI responsive until the
-                // dialog answers (a dialog shown modally has answered already).
-                frame = new DispatcherFrame();
-                show();
-                if (!answered.IsSet)
-                    Dispatcher.PushFrame(frame);
-            }
-            else
-            {
-                dispatcher.BeginInvoke(show);
-                while (!answered.Wait(AnswerPollIntervalMs))
-                {
-                    if (dispatcher.HasShutdownStarted)
-                        return null;
-                }
+                if (dispatcher.HasShutdownStarted)
+                    return null;
             }
 
             if (failed)
