@@ -199,7 +199,7 @@ namespace WixInstallBA
         public bool IsChecked
         {
             get { return this.FeatureViewModel.IsChecked; }
-            set { this.FeatureViewModel.IsChecked = value; this.OnPropertyChanged(nameof(this.IsChecked)); }
+            set { this.FeatureViewModel.IsChecked = value; }
         }
     }
 
