@@ -228,11 +228,14 @@ namespace WixInstallBA
             this._model = model;
         }
 
-        public bool CurrentImageIsLayout => File.Exists(this._model.ExpandStringVariables("[WixBundleOriginalSourceFolder]" + FileName));
+        public bool CurrentImageIsLayout => File.Exists(this.ImageFile);
 
         /// <summary>The display mode the layout image was made for; null outside a layout image.</summary>
         internal Display? ImageDisplay => this.CurrentImageIsLayout &&
-            Enum.TryParse((string)XDocument.Load(this._model.ExpandStringVariables("[WixBundleOriginalSourceFolder]" + FileName)).Root.Attribute("Display"), out Display display) ? display : (Display?)null;
+            Enum.TryParse((string)XDocument.Load(this.ImageFile).Root.Attribute("Display"), out Display display) ? display : (Display?)null;
+
+        /// <summary>The settings file of the bundle being run.</summary>
+        private string ImageFile => this._model.ExpandStringVariables("[WixBundleOriginalSourceFolder]" + FileName);
 
         /// <summary>Writes the layout's display mode into the layout that was made.</summary>
         internal void Save()
