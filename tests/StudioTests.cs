@@ -189,6 +189,19 @@ namespace WixInstallBA.Tests
             }
         }
 
+        /// <summary>A cancel before apply reaches no extension: the Studio extension removes nothing.</summary>
+        [Fact]
+        public void UninstallCancelledDuringPlanLeavesTheInstallFolder()
+        {
+            using (var bundle = NewStudioBundle())
+            {
+                InstallOld(bundle);
+                bundle.AddExtension(application => application.PlanBegin += (sender, e) => WixInstallBA.SetupModel.IsInstallationCancelled = true);
+                Assert.Equal(1602, RunStudio(bundle, "-quiet", "-uninstall"));
+                Assert.True(File.Exists(Path.Combine(Live(bundle), "iTwinStudio.exe")));
+            }
+        }
+
         [Fact]
         public void RelatedBundleReportedTwiceIsPlannedOnce()
         {

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using WixToolset.BootstrapperApplicationApi;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -64,6 +65,16 @@ namespace WixInstallBA.Tests
 
         public string Log => File.ReadAllText(LogFile);
 
+        /// <summary>Names <see cref="TestExtension"/> in the bundle's configuration; it does <paramref name="register"/>.</summary>
+        public void AddExtension(Action<IDefaultBootstrapperApplication> register)
+        {
+            string file = Path.Combine(Folder, "SetupConfiguration.xml");
+            XDocument configuration = XDocument.Load(file);
+            configuration.Root.AddFirst(new XElement("Extension", new XAttribute("Type", typeof(TestExtension).AssemblyQualifiedName)));
+            configuration.Save(file);
+            TestExtension.OnRegister = register;
+        }
+
         public void Dispose()
         {
             try
@@ -74,5 +85,13 @@ namespace WixInstallBA.Tests
             {
             }
         }
+    }
+
+    /// <summary>An extension of the configuration, as the Studio extension is; a test gives it its handlers.</summary>
+    public class TestExtension : IBeBootstrapperApplication
+    {
+        public static Action<IDefaultBootstrapperApplication> OnRegister;
+
+        public void Register(IDefaultBootstrapperApplication baApplication) => OnRegister(baApplication);
     }
 }

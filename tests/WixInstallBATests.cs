@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace WixInstallBA.Tests
@@ -48,7 +50,40 @@ namespace WixInstallBA.Tests
         }
 
         [Fact]
-        public void LayoutOfAnInstalledBundleMakesTheLayout()
+        public void FeaturesHaveTheirStateWhenTheInstallStateChanges()
+        {
+            using (var bundle = new TestBundle())
+            {
+                // the finish page reads the features when the install state changes
+                var seen = new List<InstallState>();
+                bundle.AddExtension(application => WixInstallBA.SetupViewModel.PropertyChanged += (sender, e) =>
+                {
+                    if (e.PropertyName == nameof(SetupViewModel.InstallState) && WixInstallBA.SetupViewModel.InstallState == InstallState.Installed)
+                    {
+                        seen.AddRange(WixInstallBA.SetupViewModel.FlatenedFeatureList.Select(feature => feature.InstallState));
+                    }
+                });
+                Assert.Equal(0, bundle.Run("-quiet", "-install"));
+                Assert.Equal(new[] { InstallState.Installed, InstallState.Installed }, seen);
+            }
+        }
+
+        [Fact]
+        public void FeaturesWithoutConditionsAreVisibleAndEnabled()
+        {
+            using (var bundle = new TestBundle())
+            {
+                Assert.Equal(0, bundle.Run("-quiet", "-install"));
+                foreach (FeatureViewModel feature in WixInstallBA.SetupViewModel.FeatureNodes)
+                {
+                    feature.ReevaluateConditionsRecursive();
+                    Assert.True(feature.IsVisible && feature.IsSelectionEnabled);
+                }
+            }
+        }
+
+        [Fact]
+        public void LayoutOfAnInstalledBundleMakesALayoutThatInstallsQuietly()
         {
             using (var bundle = new TestBundle())
             {
@@ -57,6 +92,13 @@ namespace WixInstallBA.Tests
                 Assert.Equal(0, bundle.Run("-quiet", "-layout", layout));
                 Assert.True(File.Exists(Path.Combine(layout, "BootstrapperApplicationData.xml")));
                 Assert.True(File.Exists(Path.Combine(layout, "LayoutSettings.xml")));
+
+                // the image records Full; the command's -quiet stands
+                using (var image = new TestBundle(layout))
+                {
+                    Assert.Equal(0, image.Run("-quiet", "-install"));
+                    Assert.Equal("Present", image.State("Package", "Main"));
+                }
             }
         }
 

@@ -34,7 +34,8 @@ namespace SetupPagesLib
             RunningAppsViewModel runningApps = null;
             runningApps = new RunningAppsViewModel(() => AddRunningApps(runningApps, e.Files ?? new List<string>()));
             runningApps.ReScan();
-            if (runningApps.Applications.Count == 0 || WixInstallBA.WixInstallBA.SetupView == null || WixInstallBA.WixInstallBA.WixInstallBADispatcher == null)
+            // a passive run asks nothing: the engine's own answer stands
+            if (runningApps.Applications.Count == 0 || WixInstallBA.WixInstallBA.SetupView == null || WixInstallBA.WixInstallBA.WixInstallBADispatcher == null || WixInstallBA.WixInstallBA.SetupModel.Display != Display.Full)
             {
                 return;
             }

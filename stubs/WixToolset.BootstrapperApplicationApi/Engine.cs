@@ -80,12 +80,12 @@ namespace WixToolset.BootstrapperApplicationApi
         }
 
         /// <summary>Evaluates a Burn condition: variable names (true when set, non-empty and not
-        /// "0"), quoted strings, =, &lt;&gt;, NOT, AND, OR and parentheses. An empty condition is true.</summary>
+        /// "0"), quoted strings, =, &lt;&gt;, NOT, AND, OR and parentheses. An empty condition is refused, as Burn does.</summary>
         public bool EvaluateCondition(string condition)
         {
             if (string.IsNullOrWhiteSpace(condition))
             {
-                return true;
+                throw new ArgumentException("Empty condition", nameof(condition));
             }
             var tokens = new List<string>();
             foreach (Match m in Regex.Matches(condition, "\"[^\"]*\"|<>|=|\\(|\\)|[^\\s=<>()\"]+"))

@@ -127,8 +127,9 @@ namespace WixInstallBA
         // ---------------------------------------------------------------
         public void ReevaluateConditionsRecursive()
         {
-            this.IsVisible = WixInstallBA.SetupModel.Engine.EvaluateCondition(this._condition);
-            this.IsSelectionEnabled = WixInstallBA.SetupModel.Engine.EvaluateCondition(this._enableCondition);
+            // a feature without a condition is visible and enabled (the engine refuses an empty condition)
+            this.IsVisible = string.IsNullOrWhiteSpace(this._condition) || WixInstallBA.SetupModel.Engine.EvaluateCondition(this._condition);
+            this.IsSelectionEnabled = string.IsNullOrWhiteSpace(this._enableCondition) || WixInstallBA.SetupModel.Engine.EvaluateCondition(this._enableCondition);
             foreach (FeatureViewModel child in this.Children)
             {
                 child.ReevaluateConditionsRecursive();

@@ -33,7 +33,7 @@ namespace WixInstallBA
             this._plannedAction = application.Command.Action;
             this.BootstrapperApplicationData = new BaManifestData(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
             this.LayoutSettings = new LayoutSettings(this);
-            this.Display = this.LayoutSettings.ImageDisplay ?? application.Command.Display;
+            this.Display = (application.Command.Display == Display.Full ? this.LayoutSettings.ImageDisplay : null) ?? application.Command.Display;
         }
         #endregion
 
@@ -53,7 +53,7 @@ namespace WixInstallBA
 
         public IBootstrapperCommand Command => this._application.Command;
 
-        /// <summary>The run's display: a layout image's own (LayoutSettings.xml), else the command's.</summary>
+        /// <summary>The run's display: the command's; for Full, a layout image's own (LayoutSettings.xml).</summary>
         public Display Display { get; }
 
         public BaManifestData BootstrapperApplicationData { get; }

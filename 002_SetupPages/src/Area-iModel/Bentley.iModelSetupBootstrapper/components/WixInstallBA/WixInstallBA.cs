@@ -137,11 +137,16 @@ namespace WixInstallBA
 
         protected override void OnDetectComplete(DetectCompleteEventArgs e)
         {
-            // the initializing page covers the first page while detecting
+            if (SetupModel.IsInstallationCancelled)
+            {
+                // the user ended the run while detecting: the window is closed, the result is 1602
+                return;
+            }
+            // the initializing page covers the first page while detecting (the cancel page may cover it)
             if (this._initializing)
             {
                 this._initializing = false;
-                SetupView.ButtonClick_PageChange_ModalBack(null, null, false);
+                SetupView.RemoveModalPage(InitializingPageName);
             }
             base.OnDetectComplete(e);
             if (e.Status < 0 || SetupViewModel.ForceFailureAtDetect)
@@ -152,7 +157,7 @@ namespace WixInstallBA
                 }
                 SetupViewModel.ZipPathAllLogFiles = ZipLogFiles();
             }
-            else if (SetupViewModel.InstallState == InstallState.Present && this.Command.Action != LaunchAction.Layout)
+            else if (SetupViewModel.InstallState == InstallState.Present && this.Command.Action != LaunchAction.Layout && !this.IsUnattended)
             {
                 SetupViewModel.InstallState = InstallState.Applied;
             }
@@ -178,8 +183,14 @@ namespace WixInstallBA
 
         protected override void OnApplyBegin(ApplyBeginEventArgs e)
         {
+            // a run cancelled before apply is not raised to the extensions
+            if (SetupModel.IsInstallationCancelled)
+            {
+                e.Cancel = true;
+                return;
+            }
             // the proxy page shows over the progress page when the service needs proxy credentials
-            if (this.HasDisplay)
+            if (!this.IsUnattended)
             {
                 ResolveExternalPayload.Instance.CheckConnection();
             }
@@ -255,6 +266,12 @@ namespace WixInstallBA
         {
             SetupViewModel.IsApplying = false;
             SetupViewModel.RestartRequired = e.Restart == ApplyRestart.RestartRequired;
+            // the features first: the finish page reads them when the install state changes
+            bool installed = SetupViewModel.InstallState != InstallState.Failure && !SetupModel.IsInstallationCancelled && e.Status >= 0;
+            foreach (FeatureViewModel feature in SetupViewModel.FlatenedFeatureList)
+            {
+                feature.InstallState = !feature.IsChecked ? InstallState.NotPresent : installed ? InstallState.Installed : InstallState.Failure;
+            }
             if (SetupViewModel.InstallState != InstallState.Failure)
             {
                 if (SetupModel.IsInstallationCancelled || ToResult(e.Status) == ErrorInstallUserExit)
@@ -275,11 +292,6 @@ namespace WixInstallBA
                     }
                     SetupViewModel.InstallState = InstallState.Installed;
                 }
-            }
-            foreach (FeatureViewModel feature in SetupViewModel.FlatenedFeatureList)
-            {
-                feature.InstallState = !feature.IsChecked ? InstallState.NotPresent
-                    : SetupViewModel.InstallState == InstallState.Installed ? InstallState.Installed : InstallState.Failure;
             }
 
             base.OnApplyComplete(e);
@@ -343,7 +355,12 @@ namespace WixInstallBA
             {
                 foreach (string file in Directory.GetFiles(Path.GetDirectoryName(log), Path.GetFileNameWithoutExtension(log) + "*.log"))
                 {
-                    zip.CreateEntryFromFile(file, Path.GetFileName(file));
+                    // the engine holds the bundle log open for writing
+                    using (var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    using (Stream entry = zip.CreateEntry(Path.GetFileName(file)).Open())
+                    {
+                        source.CopyTo(entry);
+                    }
                 }
             }
             return zipPath;

@@ -94,8 +94,8 @@ namespace WixInstallBAControls
                 WixInstallBA.SetupViewModel.WarningViewModel?.SetResult(WixToolset.BootstrapperApplicationApi.Result.Cancel);
                 if (WixInstallBA.SetupViewModel.IsApplying)
                 {
-                    // back to the progress the page covered, which no longer holds the engine
-                    WixInstallBA.SetupView?.ButtonClick_PageChange_ModalBack(sender, e, false);
+                    // to the progress page, not back to a warning the cancel answered; the apply has started, so the page only shows
+                    WixInstallBA.SetupView?.ButtonClick_PageChange_ProgressPage(sender, e);
                     return;
                 }
                 WixInstallBA.SetupModel.Result = WixInstallBA.ErrorInstallUserExit;
