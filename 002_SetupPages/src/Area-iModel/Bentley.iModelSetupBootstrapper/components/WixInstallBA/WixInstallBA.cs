@@ -245,7 +245,7 @@ namespace WixInstallBA
         protected override void OnError(WixToolset.BootstrapperApplicationApi.ErrorEventArgs e)
         {
             base.OnError(e);
-            if (this.HasDisplay && SetupModel.Display == Display.Full && e.Result == Result.None)
+            if (!this.IsUnattended && e.Result == Result.None)
             {
                 var warning = new WarningViewModel(e.ErrorMessage);
                 SetupViewModel.WarningViewModel = warning;
