@@ -43,6 +43,7 @@ namespace StudioBAExtension.calnenix
                 }
                 else
                 {
+                    OtherApplicationDownload.Visibility = Visibility.Collapsed;
                     WixBA.SetupModel.Engine.Log(LogLevel.Debug, "Optional download link feature disabled, download link is hidden");
                 }
             }

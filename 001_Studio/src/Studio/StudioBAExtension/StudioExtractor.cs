@@ -19,7 +19,8 @@ namespace StudioBAExtension.calnenix
         /// <summary>
         /// Replaces the contents of <paramref name="targetDirectory"/> with
         /// the payload archive's files. Throws when the archive is missing or
-        /// unreadable; the target is left untouched in that case.
+        /// unreadable; the target is left untouched in that case. Throws on an
+        /// entry that lies outside the target.
         /// </summary>
         internal static void Extract(string targetDirectory)
         {
@@ -33,13 +34,18 @@ namespace StudioBAExtension.calnenix
                 string target = StudioInstallPaths.ToLongPath(targetDirectory);
                 StudioInstallPaths.DeleteDirectoryIfExists(targetDirectory);
                 Directory.CreateDirectory(target);
+                string targetRoot = Path.GetFullPath(targetDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 int files = 0;
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {
                     string relative = entry.FullName.Replace('\\', '/').TrimStart('/');
                     if (relative.Length == 0)
                         continue;
-                    string destination = Path.Combine(target, relative.Replace('/', Path.DirectorySeparatorChar));
+                    // the entry's full path, kept inside the target, in its long-path form
+                    string destination = Path.GetFullPath(Path.Combine(targetRoot, relative.Replace('/', Path.DirectorySeparatorChar)));
+                    if (!destination.StartsWith(targetRoot, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidDataException("The Studio payload entry '" + entry.FullName + "' lies outside the target directory.");
+                    destination = StudioInstallPaths.ToLongPath(destination);
                     if (relative.EndsWith("/", StringComparison.Ordinal))
                     {
                         Directory.CreateDirectory(destination);

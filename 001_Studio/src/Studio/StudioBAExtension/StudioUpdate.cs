@@ -87,8 +87,7 @@ namespace StudioBAExtension.calnenix
             _applyCommitted = true;
             // A successful apply may still have removed the just-placed live
             // files; verify and restore from the bundle payload.
-            EnsureStudioFilesIntact();
-            return true;
+            return EnsureStudioFilesIntact();
         }
         /// <summary>
         /// Best-effort removal of the live directory a failed fresh install placed.
@@ -106,24 +105,27 @@ namespace StudioBAExtension.calnenix
         }
         /// <summary>
         /// After a successful apply, re-extracts the payload into the install
-        /// directory when the Studio exe is missing there.
+        /// directory when the Studio exe is missing there. Returns false when
+        /// that restore failed.
         /// </summary>
-        private void EnsureStudioFilesIntact()
+        private bool EnsureStudioFilesIntact()
         {
             try
             {
                 string exeName = WixBA.SetupModel.SafeStringVariable("EXENAME");
                 if (string.IsNullOrWhiteSpace(exeName))
-                    return; // no exe name configured; nothing to check.
+                    return true; // no exe name configured; nothing to check.
                 string installDir = StudioInstallPaths.LiveDir;
                 if (StudioInstallPaths.FileExists(Path.Combine(installDir, exeName + ".exe")))
-                    return; // files survived; nothing to do.
+                    return true; // files survived; nothing to do.
                 WixBA.SetupModel.Engine.Log(LogLevel.Standard, "StudioBAExtension Studio exe missing after a successful apply (upgrade from a file-owning MSI removed the placed files); re-extracting the payload to " + installDir + ".");
                 StudioExtractor.Extract(installDir);
+                return true;
             }
             catch (Exception ex)
             {
                 WixBA.SetupModel.Engine.Log(LogLevel.Error, "StudioBAExtension failed to verify/restore Studio files after apply: " + ex.Message);
+                return false;
             }
         }
         /// <summary>
