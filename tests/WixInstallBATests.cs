@@ -17,7 +17,8 @@ namespace WixInstallBA.Tests
                 Assert.Equal("Present", bundle.State("Package", "Main"));
                 Assert.True(File.Exists(Path.ChangeExtension(bundle.LogFile, ".zip")));
 
-                Assert.Equal(0, bundle.Run("-quiet", "-uninstall"));
+                // started from a folder without the application's files, as a downloaded bundle is
+                Assert.Equal(0, bundle.Run("-quiet", "-uninstall", "WixBundleOriginalSourceFolder=" + bundle.Root + Path.DirectorySeparatorChar));
                 Assert.Equal("no", (string)bundle.Registration.Attribute("Installed"));
                 Assert.Equal("Absent", bundle.State("Package", "Main"));
             }

@@ -28,23 +28,27 @@ namespace SetupPagesLib
 		public MaintenanceUserControl()
 		{
 			InitializeComponent();
-			s_maitenanceUserControlProperty = DependencyProperty.Register(
-				"InstallState",
-				typeof(InstallState),
-				typeof(MaintenanceUserControl),
-				new PropertyMetadata(InstallState.Unknown, new PropertyChangedCallback(IsMaintenanceModeOccurredCallback)));
+			// registered once, by the first page built
+			if (s_maitenanceUserControlProperty == null)
+			{
+				s_maitenanceUserControlProperty = DependencyProperty.Register(
+					"InstallState",
+					typeof(InstallState),
+					typeof(MaintenanceUserControl),
+					new PropertyMetadata(InstallState.Unknown, new PropertyChangedCallback(IsMaintenanceModeOccurredCallback)));
 
-			s_maintenanceUserControlPlannedActionProperty = DependencyProperty.Register(
-				"PlannedAction",
-				typeof(LaunchAction),
-				typeof(MaintenanceUserControl),
-				new PropertyMetadata(LaunchAction.Unknown, new PropertyChangedCallback(IsPlannedActionChangeOccurredCallBack)));
+				s_maintenanceUserControlPlannedActionProperty = DependencyProperty.Register(
+					"PlannedAction",
+					typeof(LaunchAction),
+					typeof(MaintenanceUserControl),
+					new PropertyMetadata(LaunchAction.Unknown, new PropertyChangedCallback(IsPlannedActionChangeOccurredCallBack)));
 
-			s_maintenanceUserControlActionModifiedProperty = DependencyProperty.Register(
-				"MaintenanceModeAction",
-				typeof(string),
-				typeof(MaintenanceUserControl),
-				new PropertyMetadata(string.Empty, new PropertyChangedCallback(IsActionModifiedChangeOccurredCallBack)));
+				s_maintenanceUserControlActionModifiedProperty = DependencyProperty.Register(
+					"MaintenanceModeAction",
+					typeof(string),
+					typeof(MaintenanceUserControl),
+					new PropertyMetadata(string.Empty, new PropertyChangedCallback(IsActionModifiedChangeOccurredCallBack)));
+			}
 		}
 
 		private void MaintenancePage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)

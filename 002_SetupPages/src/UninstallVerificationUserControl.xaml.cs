@@ -39,7 +39,7 @@ namespace SetupPagesLib
             else
             {
                 WarningMessage.Visibility = Visibility.Visible;
-                WarningMessage.Text = string.Format(WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("BeWarningOnUninstall"));
+                WarningMessage.Text = WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable("BeWarningOnUninstall");
             }
         }
 

@@ -187,11 +187,11 @@ namespace SetupPagesLib
                         case Error.HkcuFailed:
                             PackageCacheDirectoryPathSelection.ErrorText = SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister;
                             WixInstallBA.WixInstallBA.SetupModel.Engine.Log(LogLevel.Error, SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister);
-                            break;
+                            return;
                         case Error.DeletedBothReg:
                             PackageCacheDirectoryPathSelection.ErrorText = SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister;
                             WixInstallBA.WixInstallBA.SetupModel.Engine.Log(LogLevel.Error, "Failed to create registry so deleting the both registeries");
-                            break;
+                            return;
                         case Error.HklmAlreadyAvailable:
                             PackageCacheDirectoryPathSelection.ErrorText = SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_AlreadyAvailable;
 
@@ -207,13 +207,15 @@ namespace SetupPagesLib
                             WixInstallBA.WixInstallBA.SetupModel.Engine.Log(LogLevel.Error, "HKCU is already there so not creating it");
                             break;
                         default:
-                            break;
+                            PackageCacheDirectoryPathSelection.ErrorText = SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_FailedToRegister;
+                            return;
                     }
                 }
             }
             catch (Exception ex)
             {
-                if (ex.Message.ToLower().Contains("elevation"))
+                // ERROR_CANCELLED: the elevation prompt was declined
+                if (ex.Message.ToLower().Contains("elevation") || (ex as System.ComponentModel.Win32Exception)?.NativeErrorCode == 1223)
                 {
                     PackageCacheDirectoryPathSelection.ErrorText = SetupPagesLib.Properties.Resources.RedefineWixPackageCache_Error_ElevationRequired;
                 }

@@ -8,6 +8,7 @@
 namespace WixInstallBA
 {
     using System.Diagnostics;
+    using System.IO;
 
     public static class BaHelpDocument
     {
@@ -21,10 +22,12 @@ namespace WixInstallBA
             Process.Start(WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument")));
         }
 
-        /// <summary>Opens the help document at its package cache topic (PackageCacheHtmlHelpPageGuid).</summary>
+        /// <summary>Opens the help document at its package cache topic (PackageCacheHtmlHelpPageGuid);
+        /// a file of the bundle folder opens as it is (a topic is no part of a file name).</summary>
         public static void LaunchPackageCacheHelpPageChild()
         {
-            Process.Start(WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument")) + "#" + WixInstallBA.SetupModel.SafeStringVariable("PackageCacheHtmlHelpPageGuid"));
+            string document = WixInstallBA.SetupModel.ExpandStringVariables(WixInstallBA.SetupModel.SafeStringVariable("BeHelpDocument"));
+            Process.Start(File.Exists(document) ? document : document + "#" + WixInstallBA.SetupModel.SafeStringVariable("PackageCacheHtmlHelpPageGuid"));
         }
     }
 }

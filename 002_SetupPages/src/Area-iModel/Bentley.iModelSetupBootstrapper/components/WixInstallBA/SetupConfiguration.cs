@@ -2,7 +2,7 @@
 // Class : - SetupConfiguration
 // ---------------------------------------------------------------
 // Summary :
-//    SetupConfiguration.xml of the bundle folder: the extensions
+//    SetupConfiguration.xml beside the application: the extensions
 //    and the UI sequences (name -> ordered pages)
 // ---------------------------------------------------------------
 namespace WixInstallBA
@@ -16,9 +16,9 @@ namespace WixInstallBA
     {
         internal const string FileName = "SetupConfiguration.xml";
 
-        public SetupConfiguration(string bundleFolder)
+        public SetupConfiguration(string applicationFolder)
         {
-            XElement root = XDocument.Load(Path.Combine(bundleFolder, FileName)).Root;
+            XElement root = XDocument.Load(Path.Combine(applicationFolder, FileName)).Root;
             this.ExtensionTypes = root.Elements("Extension").Select(e => (string)e.Attribute("Type")).ToList();
             this.Sequences = root.Elements("Sequence").ToDictionary(
                 s => (string)s.Attribute("Name"),

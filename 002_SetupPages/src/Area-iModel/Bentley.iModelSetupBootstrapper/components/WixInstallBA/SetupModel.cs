@@ -31,7 +31,8 @@ namespace WixInstallBA
         {
             this._application = application;
             this._plannedAction = application.Command.Action;
-            this.BootstrapperApplicationData = new BaManifestData(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
+            // the manifest is one of the files Burn extracts with the application, beside it
+            this.BootstrapperApplicationData = new BaManifestData(AppDomain.CurrentDomain.BaseDirectory);
             this.LayoutSettings = new LayoutSettings(this);
             this.Display = (application.Command.Display == Display.Full ? this.LayoutSettings.ImageDisplay : null) ?? application.Command.Display;
         }
@@ -183,9 +184,9 @@ namespace WixInstallBA
     // ---------------------------------------------------------------
     public class BaManifestData
     {
-        internal BaManifestData(string bundleFolder)
+        internal BaManifestData(string applicationFolder)
         {
-            XElement root = XDocument.Load(Path.Combine(bundleFolder, "BootstrapperApplicationData.xml")).Root;
+            XElement root = XDocument.Load(Path.Combine(applicationFolder, "BootstrapperApplicationData.xml")).Root;
             this.Win64 = root.Elements().Any(e => e.Name.LocalName == "WixBundleProperties" && (string)e.Attribute("Win64") == "yes");
             this.WixPackageProperties = root.Elements().Where(e => e.Name.LocalName == "WixPackageProperties")
                 .Select(e => new WixPackageProperty { Package = (string)e.Attribute("Package"), Vital = (string)e.Attribute("Vital") }).ToList();

@@ -102,7 +102,7 @@ namespace WixInstallBA
                 SetupModel.SetStringVariable("WixExtractedTempFolder", AppDomain.CurrentDomain.BaseDirectory);
             }
             SetupViewModel = new SetupViewModel(SetupModel);
-            var configuration = new SetupConfiguration(this.Engine.FormatString("[WixBundleOriginalSourceFolder]"));
+            var configuration = new SetupConfiguration(AppDomain.CurrentDomain.BaseDirectory);
             foreach (string extensionType in configuration.ExtensionTypes)
             {
                 ((IBeBootstrapperApplication)Activator.CreateInstance(Type.GetType(extensionType, true))).Register(this);

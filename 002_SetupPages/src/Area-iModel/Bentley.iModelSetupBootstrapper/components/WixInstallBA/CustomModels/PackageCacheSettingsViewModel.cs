@@ -91,6 +91,7 @@ namespace SetupPagesLib
                 // 1) Do not allow % characters in the path
                 if (path.Contains('%'))
                 {
+                    err = Resources.PackageCacheSettingsViewModel_Error_InvalidSymbols;
                     return false;
                 }
 
@@ -166,7 +167,7 @@ namespace SetupPagesLib
                 {
                     if (subPath.Contains(str))
                     {
-                        err = Resources.PackageCacheSettingsViewModel_Error_ExternalHardDisk;
+                        err = Resources.PackageCacheSettingsViewModel_Error_InvalidSymbols;
                         return false;
                     }
                 }
@@ -237,10 +238,10 @@ namespace SetupPagesLib
                                                         .ToString().ToLowerInvariant()))
                                                     {
                                                         if (
-                                                            wmi_HD["MediaType"].ToString().ToLowerInvariant()
+                                                            Convert.ToString(wmi_HD["MediaType"]).ToLowerInvariant()
                                                                 .Contains(
                                                                     "external") ||
-                                                            wmi_HD["InterfaceType"].ToString().ToLowerInvariant()
+                                                            Convert.ToString(wmi_HD["InterfaceType"]).ToLowerInvariant()
                                                                 .Contains("usb"))
                                                         {
                                                             //Hard Drive is of type USB or external and associated with this path.
