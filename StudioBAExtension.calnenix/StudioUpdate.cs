@@ -58,8 +58,8 @@ namespace StudioBAExtension.calnenix
             if (_phase == SwapPhase.NotStarted || _applyCommitted)
                 return false;
             // A swap that started but never finished cannot be committed.
-            bool applyCommittedForReal = _phase != SwapPhase.SwapStarted;
-            if (!applySucceeded || !applyCommittedForReal)
+            bool canCommit = _phase != SwapPhase.SwapStarted;
+            if (!applySucceeded || !canCommit)
             {
                 if (_phase == SwapPhase.Swapped)
                 {
