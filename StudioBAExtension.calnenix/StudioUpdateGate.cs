@@ -65,9 +65,9 @@ namespace StudioBAExtension.calnenix
             if (!string.IsNullOrWhiteSpace(appPath))
                 return StudioInstallPaths.TrimTrailingSeparators(appPath);
 
-            string setupModule = WixBA.SetupModel.SafeStringVariable("InstallDirectory");
-            if (!string.IsNullOrWhiteSpace(setupModule))
-                return StudioInstallPaths.TrimTrailingSeparators(setupModule);
+            string installDirectory = WixBA.SetupModel.SafeStringVariable("InstallDirectory");
+            if (!string.IsNullOrWhiteSpace(installDirectory))
+                return StudioInstallPaths.TrimTrailingSeparators(installDirectory);
 
             return null;
         }
@@ -159,7 +159,7 @@ namespace StudioBAExtension.calnenix
         /// </summary>
         private static bool WaitForLockersToExit(IReadOnlyCollection<int> lockers, bool bounded, int deadlineMs, Stopwatch stopwatch)
         {
-            bool waitedOnCallback = false;
+            bool anyWaitCompleted = false;
             foreach (int lockerPid in lockers)
             {
                 using (Process lockerProcess = LockingProcessDetector.TryGetProcessById(lockerPid))
@@ -178,10 +178,10 @@ namespace StudioBAExtension.calnenix
                     }
 
                     if (WaitForProcessExit(lockerProcess, remainingMs))
-                        waitedOnCallback = true;
+                        anyWaitCompleted = true;
                 }
             }
-            return waitedOnCallback;
+            return anyWaitCompleted;
         }
 
         /// <summary>Exit-wait deadline: unbounded (-1) for staged updates,
