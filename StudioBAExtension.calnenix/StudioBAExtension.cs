@@ -449,14 +449,14 @@ namespace StudioBAExtension.calnenix
             {
                 string sigDir = WixInstallBA.WixInstallBA.SetupModel?.SafeStringVariable("StudioUpdateSignalDir");
                 if (string.IsNullOrEmpty(sigDir) || !System.IO.Directory.Exists(sigDir)) return;
-                string expected = System.IO.Path.GetFullPath(sigDir);
+                string fullSigDir = System.IO.Path.GetFullPath(sigDir);
                 string tempRoot = System.IO.Path.GetFullPath(System.IO.Path.GetTempPath());
-                if (!expected.StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase))
+                if (!fullSigDir.StartsWith(tempRoot, StringComparison.OrdinalIgnoreCase))
                 {
-                    WixInstallBA.WixInstallBA.SetupModel?.Engine?.Log(LogLevel.Standard, "StudioBAExtension not deleting signal dir outside temp: " + expected);
+                    WixInstallBA.WixInstallBA.SetupModel?.Engine?.Log(LogLevel.Standard, "StudioBAExtension not deleting signal dir outside temp: " + fullSigDir);
                     return;
                 }
-                System.IO.Directory.Delete(expected, recursive: true);
+                System.IO.Directory.Delete(fullSigDir, recursive: true);
             }
             catch (Exception ex)
             {
