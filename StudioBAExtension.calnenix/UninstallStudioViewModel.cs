@@ -286,7 +286,7 @@ namespace StudioBAExtension.calnenix
         {
             if (_dispatcher != null && !_dispatcher.CheckAccess())
             {
-                _dispatcher.Invoke((Action)(() => SetUninstallingAppsStatus(status)));
+                _dispatcher.Invoke(() => SetUninstallingAppsStatus(status));
                 return;
             }
 
