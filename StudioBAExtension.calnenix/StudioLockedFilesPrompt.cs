@@ -118,7 +118,7 @@ namespace StudioBAExtension.calnenix
                         {
                             accepted = true;
                             answered.Set();
-                            return (true, (string)null);
+                            return (true, null);
                         },
                         () =>
                         {
