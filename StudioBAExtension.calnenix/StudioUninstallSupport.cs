@@ -82,9 +82,8 @@ namespace StudioBAExtension.calnenix
                 try
                 {
                     WixBA.SetupModel.Engine.Log(LogLevel.Standard, "StudioBAExtension removing Studio directory for uninstall: " + directory);
-                    string target = directory;
                     StudioUpdate.RunWithRetryAndLockPrompt("removing the Studio install directory",
-                        () => StudioInstallPaths.DeleteDirectoryIfExists(target),
+                        () => StudioInstallPaths.DeleteDirectoryIfExists(directory),
                         "Directory=" + directory, directory);
                 }
                 catch (OperationCanceledException)
