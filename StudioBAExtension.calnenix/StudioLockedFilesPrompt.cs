@@ -153,8 +153,8 @@ namespace StudioBAExtension.calnenix
         /// </summary>
         private static string DescribeLockers(string operation, string details, string[] lockScanDirectories)
         {
-            var text = new StringBuilder();
-            text.AppendLine(operation + ": " + details);
+            var dialogDetails = new StringBuilder();
+            dialogDetails.AppendLine(operation + ": " + details);
             IReadOnlyCollection<int> lockers = LockingProcessDetector.GetRunningProcessIds(lockScanDirectories ?? new string[0]);
             foreach (int processId in lockers)
             {
@@ -171,10 +171,10 @@ namespace StudioBAExtension.calnenix
                     {
                         continue; // exited meanwhile
                     }
-                    text.AppendLine(string.Format("{0} (PID {1})", name, processId));
+                    dialogDetails.AppendLine(string.Format("{0} (PID {1})", name, processId));
                 }
             }
-            return text.ToString().TrimEnd();
+            return dialogDetails.ToString().TrimEnd();
         }
     }
 }
