@@ -18,10 +18,10 @@ namespace SetupPagesLib
         public CustomWorkSpacesViewModel()
         {
             WixInstallBA.WixInstallBA.SetupModel.BundlePropertyChanged += new WixInstallBA.BundlePropertyChanged(BundlePropertyChanged);
-            WixInstallBA.WixInstallBA.SetupModel.PlannedActionChanged += new WixInstallBA.LaunchActionChanged(PannedActionChanged);
+            WixInstallBA.WixInstallBA.SetupModel.PlannedActionChanged += new WixInstallBA.LaunchActionChanged(PlannedActionChanged);
         }
 
-        private void PannedActionChanged(object sender, LaunchAction e)
+        private void PlannedActionChanged(object sender, LaunchAction e)
         {
             if (e == LaunchAction.Modify && WixInstallBA.WixInstallBA.SetupModel.LayoutSettings.CurrentImageIsLayout)
             {

@@ -13,12 +13,12 @@ namespace SetupPagesLib
     {
         private WixInstallBA.RelayCommand _launchHelpCommand;
         private string _invalidInstallProgramFilesDirectoryText;
-        private string _installConfigurationDirectoryText;
+        private string _invalidInstallConfigurationDirectoryText;
         private string _nextButtonText = WixInstallBA.WixInstallBA.SetupViewModel.NextButtonText;
-        private string _customWorkSpaceFirstLine = string.Empty;
+        private string _customOrganizationFirstLine = string.Empty;
         private string _customOrganizationFirstLineToolTip = string.Empty;
         private string _customOrganizationSecondLineToolTip = string.Empty;
-        private string _customWorkSpaceSecondLine = string.Empty;
+        private string _customOrganizationSecondLine = string.Empty;
         private string _beWarningMessage = string.Empty;
         private bool _isInstallDirectoryConfigurable = true;
 
@@ -145,11 +145,11 @@ namespace SetupPagesLib
         {
             get
             {
-                return _customWorkSpaceFirstLine;
+                return _customOrganizationFirstLine;
             }
             set
             {
-                _customWorkSpaceFirstLine = value;
+                _customOrganizationFirstLine = value;
                 OnPropertyChanged("CustomOrganizationFirstLine");
             }
         }
@@ -184,11 +184,11 @@ namespace SetupPagesLib
         {
             get
             {
-                return _customWorkSpaceSecondLine;
+                return _customOrganizationSecondLine;
             }
             set
             {
-                _customWorkSpaceSecondLine = value;
+                _customOrganizationSecondLine = value;
                 OnPropertyChanged("CustomOrganizationSecondLine");
             }
         }
@@ -262,11 +262,11 @@ namespace SetupPagesLib
         {
             get
             {
-                return _installConfigurationDirectoryText;
+                return _invalidInstallConfigurationDirectoryText;
             }
             set
             {
-                _installConfigurationDirectoryText = value;
+                _invalidInstallConfigurationDirectoryText = value;
                 OnPropertyChanged("InvalidInstallConfigurationDirectoryText");
             }
         }

@@ -278,9 +278,9 @@ namespace SetupPagesLib
                 {
                     if(!string.IsNullOrEmpty(PackageCacheLocation))
                     {
-                        string str = string.Format(Resources.PackageCacheSettingsViewModel_Error_CacheAlreadyDefined, PackageCacheLocation);
-                        InvalidInstallDirProgramFilesDirectoryText = str;
-                        Error = str;
+                        string err = string.Format(Resources.PackageCacheSettingsViewModel_Error_CacheAlreadyDefined, PackageCacheLocation);
+                        InvalidInstallDirProgramFilesDirectoryText = err;
+                        Error = err;
                     }
                     _packageCacheDirectory = PackageCacheLocation;
                     PackageCacheLocationAlreadyDefined = false;
