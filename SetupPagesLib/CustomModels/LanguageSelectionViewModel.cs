@@ -110,8 +110,7 @@ namespace SetupPagesLib
         {
             get
             {
-                var r = Languages.FirstOrDefault(l => l.BentleyName.ToLower() == WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable(BeSelectedLanguage).ToLower());
-                return r;
+                return Languages.FirstOrDefault(l => l.BentleyName.ToLower() == WixInstallBA.WixInstallBA.SetupModel.SafeStringVariable(BeSelectedLanguage).ToLower());
             }
             set
             {
