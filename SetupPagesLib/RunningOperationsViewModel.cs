@@ -8,13 +8,13 @@ namespace SetupPagesLib
     public class RunningAppsViewModel
     {
         private readonly Action _rescanAction;
-        private static ManualResetEvent s_sResetEvent = new ManualResetEvent(false);
+        private static ManualResetEvent s_resetEvent = new ManualResetEvent(false);
         private RunningAppResult _result;
         private ObservableCollection<RunningApp> _runningApps;
 
         public RunningAppsViewModel(Action rescanAction)
         {
-            s_sResetEvent = new ManualResetEvent(false);
+            s_resetEvent = new ManualResetEvent(false);
             this._rescanAction = rescanAction;
         }
 
@@ -47,18 +47,18 @@ namespace SetupPagesLib
         public void Complete()
         {
             this._result = RunningAppResult.Completed;
-            s_sResetEvent.Set();
+            s_resetEvent.Set();
         }
 
         public void Cancel()
         {
             this._result = RunningAppResult.Cancelled;
-            s_sResetEvent.Set();
+            s_resetEvent.Set();
         }
 
         public RunningAppResult Wait()
         {
-            s_sResetEvent.WaitOne();
+            s_resetEvent.WaitOne();
             return this._result;
         }
     }
