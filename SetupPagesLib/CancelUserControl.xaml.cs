@@ -128,27 +128,27 @@ namespace SetupPagesLib
 
         private void WaitForCancelPageSelection()
         {
-            Stopwatch _stopWatch = new Stopwatch();
+            Stopwatch stopWatch = new Stopwatch();
 
-            _stopWatch.Reset();
+            stopWatch.Reset();
 
-            if (_stopWatch.IsRunning)
+            if (stopWatch.IsRunning)
             {
-                _stopWatch.Stop();
+                stopWatch.Stop();
             }
 
             if (this.Dispatcher.Invoke(() => this.CancelPage.Visibility) == Visibility.Visible)
             {
-                _stopWatch.Start();
+                stopWatch.Start();
 
                 WixInstallBA.SetupModel.Engine.Log(LogLevel.Standard, "WaitCancelStarted");
                 CancelUserControl.s_resetCancelHoldProgressEvent.WaitOne();
             }
 
-            if (_stopWatch.IsRunning)
+            if (stopWatch.IsRunning)
             {
-                _stopWatch.Stop();
-                WixInstallBA.SetupModel.Engine.Log(LogLevel.Standard, string.Format("WaitCancelCompleted : {0}", _stopWatch.ElapsedMilliseconds));
+                stopWatch.Stop();
+                WixInstallBA.SetupModel.Engine.Log(LogLevel.Standard, string.Format("WaitCancelCompleted : {0}", stopWatch.ElapsedMilliseconds));
             }
         }
 

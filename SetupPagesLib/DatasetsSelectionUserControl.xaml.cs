@@ -46,15 +46,15 @@ namespace SetupPagesLib
 
         private void DatasetsSelectionPage_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            PropertyPath p = new PropertyPath(nameof(WixInstallBA.SetupModel.PlannedAction));
+            PropertyPath plannedActionPath = new PropertyPath(nameof(WixInstallBA.SetupModel.PlannedAction));
 
-            Binding b1 = new Binding
+            Binding plannedActionBinding = new Binding
             {
-                Path = p,
+                Path = plannedActionPath,
                 Source = this.DataContext
             };
 
-            this.SetBinding(FeatureUserControlProperty, b1);
+            this.SetBinding(FeatureUserControlProperty, plannedActionBinding);
 
             // the datasets: the children of the feature the bundle variable BeDatasetsFeature names
             SetupViewModel setupViewModel = this.DataContext as SetupViewModel;
@@ -69,7 +69,7 @@ namespace SetupPagesLib
         {
             try
             {
-                if (!(d is DatasetsSelectionUserControl featureUserControl))
+                if (!(d is DatasetsSelectionUserControl datasetsSelectionUserControl))
                 {
                     return; // Not of Feature control type
                 }

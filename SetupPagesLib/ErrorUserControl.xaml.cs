@@ -53,12 +53,12 @@ namespace SetupPagesLib
 
         private void ErrorPage_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            Binding _binding = new Binding
+            Binding binding = new Binding
             {
                 Path = new PropertyPath("InstallState"),
                 Source = this.DataContext
             };
-            this.SetBinding(ErrorUserControlProperty, _binding);
+            this.SetBinding(ErrorUserControlProperty, binding);
         }
 
         // ---------------------------------------------------------------

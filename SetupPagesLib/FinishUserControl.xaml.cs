@@ -53,12 +53,12 @@ namespace SetupPagesLib
 
         private void FinishPage_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            Binding _binding = new Binding
+            Binding binding = new Binding
             {
                 Path = new PropertyPath("InstallState"),
                 Source = this.DataContext
             };
-            this.SetBinding(FinishUserControlProperty, _binding);
+            this.SetBinding(FinishUserControlProperty, binding);
         }
 
         public void ButtonClick_CloseApplicationRestart(object sender, RoutedEventArgs e)

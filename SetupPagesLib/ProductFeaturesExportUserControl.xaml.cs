@@ -46,10 +46,10 @@ namespace SetupPagesLib
 		private void ButtonClick_Export(object sender, RoutedEventArgs e)
 		{
 			CliConfigFile.PopulateExportDictionary(WixInstallBA.WixInstallBA.SetupViewModel);
-			string versionAsString = CliConfigFile.ExportFeaturesProperties();
+			string exportMessage = CliConfigFile.ExportFeaturesProperties();
 			WixInstallBA.WixInstallBA.SetupView.ShowModalDialog(
 				Properties.Resources.ProductFeaturesExport_ExportDialogSuccess_TitleText, 
-				versionAsString, 
+				exportMessage, 
 				string.Empty, 
 				() => (true, null), 
 				null, 

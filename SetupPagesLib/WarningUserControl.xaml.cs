@@ -143,10 +143,10 @@ namespace SetupPagesLib
                 return;
             }
 
-            if (d is WarningUserControl WarningPage)
+            if (d is WarningUserControl warningUserControl)
             {
-                WarningPage._parentPage = WixInstallBA.WixInstallBA.SetupView.CurrentPage;
-                WixInstallBA.WixInstallBA.SetupView.ButtonClick_PageChange_Modal(WarningPage, new RoutedEventArgs(), WarningPage.WarningPage, true);
+                warningUserControl._parentPage = WixInstallBA.WixInstallBA.SetupView.CurrentPage;
+                WixInstallBA.WixInstallBA.SetupView.ButtonClick_PageChange_Modal(warningUserControl, new RoutedEventArgs(), warningUserControl.WarningPage, true);
             }
         }
 
@@ -170,10 +170,10 @@ namespace SetupPagesLib
             }
 
             // Close Warning User control Once Result found
-            if (d is WarningUserControl tryWarningControl && tryWarningControl.IsVisible)
+            if (d is WarningUserControl warningUserControl && warningUserControl.IsVisible)
             {
 
-                WixInstallBA.WixInstallBA.SetupView.ButtonClick_PageChange_ModalBack(tryWarningControl, new RoutedEventArgs(), false);
+                WixInstallBA.WixInstallBA.SetupView.ButtonClick_PageChange_ModalBack(warningUserControl, new RoutedEventArgs(), false);
             }
         }
 
