@@ -27,7 +27,7 @@ namespace SetupPagesLib
         // Member  : - s_resetCancelHoldProgressEvent
         // ---------------------------------------------------------
         // Summary :
-        //      class member of ManualResetEent class
+        //      class member of ManualResetEvent class
         // ---------------------------------------------------------
 
         private static readonly ManualResetEvent s_resetCancelHoldProgressEvent = new ManualResetEvent(true);

@@ -21,7 +21,7 @@ namespace SetupPagesLib
 			LaunchAction.UpdateReplace
 		};
 
-		private static DependencyProperty s_maitenanceUserControlProperty;
+		private static DependencyProperty s_maintenanceUserControlProperty;
 		private static DependencyProperty s_maintenanceUserControlPlannedActionProperty;
 		private static DependencyProperty s_maintenanceUserControlActionModifiedProperty;
 
@@ -29,9 +29,9 @@ namespace SetupPagesLib
 		{
 			InitializeComponent();
 			// registered once, by the first page built
-			if (s_maitenanceUserControlProperty == null)
+			if (s_maintenanceUserControlProperty == null)
 			{
-				s_maitenanceUserControlProperty = DependencyProperty.Register(
+				s_maintenanceUserControlProperty = DependencyProperty.Register(
 					"InstallState",
 					typeof(InstallState),
 					typeof(MaintenanceUserControl),
@@ -73,7 +73,7 @@ namespace SetupPagesLib
 				Source = this.DataContext
 			};
 
-			SetBinding(s_maitenanceUserControlProperty, binding);
+			SetBinding(s_maintenanceUserControlProperty, binding);
 		}
 
 		private static void IsMaintenanceModeOccurredCallback(DependencyObject d, DependencyPropertyChangedEventArgs e)
@@ -107,13 +107,13 @@ namespace SetupPagesLib
 
 			maintenanceUserControl.SetBinding(s_maintenanceUserControlPlannedActionProperty, plannedActionBinding);
 
-			var maintenanceActionModifiedBinging = new Binding()
+			var maintenanceActionModifiedBinding = new Binding()
 			{
 				Path = new PropertyPath("MaintenanceModeAction"),
 				Source = maintenanceUserControl.DataContext
 			};
 
-			maintenanceUserControl.SetBinding(s_maintenanceUserControlActionModifiedProperty, maintenanceActionModifiedBinging);
+			maintenanceUserControl.SetBinding(s_maintenanceUserControlActionModifiedProperty, maintenanceActionModifiedBinding);
 		}
 
 		private static void IsPlannedActionChangeOccurredCallBack(DependencyObject d, DependencyPropertyChangedEventArgs e)
