@@ -32,7 +32,7 @@ namespace SetupPagesLib
         /// <param name="e"></param>
         private void BootstrapperApplication_Progress(object sender, WixToolset.BootstrapperApplicationApi.ProgressEventArgs e)
         {
-            WaitForCancelPageSelection();
+            WaitForWarningPageSelection();
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace SetupPagesLib
         /// <param name="e"></param>
         private void BootstrapperApplication_ExecuteMsiMessage(object sender, WixToolset.BootstrapperApplicationApi.ExecuteMsiMessageEventArgs e)
         {
-            WaitForCancelPageSelection();
+            WaitForWarningPageSelection();
         }
 
         /// <summary>
@@ -52,7 +52,7 @@ namespace SetupPagesLib
         /// <param name="e"></param>
         private void BootstrapperApplication_ExecuteProgress(object sender, WixToolset.BootstrapperApplicationApi.ExecuteProgressEventArgs e)
         {
-            WaitForCancelPageSelection();
+            WaitForWarningPageSelection();
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace SetupPagesLib
         /// <summary>
         /// Method to wait until the selection is completed for warning control
         /// </summary>
-        private void WaitForCancelPageSelection()
+        private void WaitForWarningPageSelection()
         {
             // Wait Until Warning Page Is Settled
             var watch = new Stopwatch();
