@@ -40,9 +40,9 @@ namespace SetupPagesLib
             OnPropertyChanged(nameof(IsProxyAuthenticationNeeded));
 
             // the apply goes on once the proxy page's credentials work, or the user cancels
-            WaitHandle.WaitAny(new WaitHandle[] { Are, WixInstallBA.SetupModel.CancelledEvent });
+            WaitHandle.WaitAny(new WaitHandle[] { CredentialsAccepted, WixInstallBA.SetupModel.CancelledEvent });
         }
 
-        public static AutoResetEvent Are = new AutoResetEvent(false);
+        public static AutoResetEvent CredentialsAccepted = new AutoResetEvent(false);
     }
 }

@@ -40,7 +40,7 @@ namespace SetupPagesLib
                 ResolveExternalPayload.Instance.TryBuddiConnection(new NetworkCredential(UserNameTextBox.Text, PasswordBox.Password));
                 if (ResolveExternalPayload.Instance.IsInternet)
                 {
-                    ProxyAuthenticationViewModel.Are.Set();
+                    ProxyAuthenticationViewModel.CredentialsAccepted.Set();
                     WixInstallBA.WixInstallBA.SetupView.ButtonClick_PageChange_ModalBack(sender, e, false);
                 }
             }

@@ -137,7 +137,7 @@ namespace WixInstallBA.Tests
                 Assert.True(server.Wait(5000));
                 Assert.False(check.Wait(200));
                 Assert.True(viewModel.IsProxyAuthenticationNeeded);
-                ProxyAuthenticationViewModel.Are.Set();
+                ProxyAuthenticationViewModel.CredentialsAccepted.Set();
                 Assert.True(check.Wait(5000));
                 Assert.False(global::WixInstallBA.ResolveExternalPayload.Instance.IsInternet);
             }
