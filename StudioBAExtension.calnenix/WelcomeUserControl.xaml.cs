@@ -20,7 +20,6 @@ namespace StudioBAExtension.calnenix
 
         private void WelcomePage_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            _ = WelcomePage.Visibility;
         }
     }
 }
