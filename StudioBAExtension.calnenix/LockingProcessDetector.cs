@@ -85,7 +85,7 @@ namespace StudioBAExtension.calnenix
         {
             try
             {
-                return StudioInstallPaths.TrimTrailingSeparators(Path.GetFullPath(directory)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return StudioInstallPaths.ToDirectoryPrefix(directory);
             }
             catch (Exception)
             {

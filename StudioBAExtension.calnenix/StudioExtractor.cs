@@ -34,7 +34,7 @@ namespace StudioBAExtension.calnenix
                 string target = StudioInstallPaths.ToLongPath(targetDirectory);
                 StudioInstallPaths.DeleteDirectoryIfExists(targetDirectory);
                 Directory.CreateDirectory(target);
-                string targetRoot = Path.GetFullPath(targetDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                string targetRoot = StudioInstallPaths.ToDirectoryPrefix(targetDirectory);
                 int files = 0;
                 foreach (ZipArchiveEntry entry in zip.Entries)
                 {

@@ -142,6 +142,15 @@ namespace StudioBAExtension.calnenix
         }
 
         /// <summary>
+        /// The full path of <paramref name="directory"/> ending in one directory
+        /// separator: the prefix of every path that lies inside it.
+        /// </summary>
+        internal static string ToDirectoryPrefix(string directory)
+        {
+            return TrimTrailingSeparators(Path.GetFullPath(directory)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        }
+
+        /// <summary>
         /// Creates (or truncates) <paramref name="path"/> as an empty file.
         /// </summary>
         internal static void WriteEmptyFile(string path)
